@@ -1,0 +1,13 @@
+using System.Data.Objects;
+
+namespace Ellemex.MediaLibrary
+{
+    /// <summary>
+    /// Lets an entity detach itself and its dependents from the object context.
+    /// </summary>
+    internal interface IReferentialIntegritySupport
+    {
+        void RemoveDependentEntitiesFromContext(ObjectStateEntry stateEntry);
+        void RemoveFromContext();
+    }
+}
