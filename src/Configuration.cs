@@ -1,7 +1,7 @@
 namespace Ellemex.MediaLibrary {
 	using System;
 	using System.Collections.Generic;
-	using System.Data.Objects.DataClasses;
+	using System.Data.Entity.Core.Objects.DataClasses;
 	using System.Diagnostics.CodeAnalysis;
 	using System.Linq;
 	using System.Runtime.Serialization;
@@ -14,7 +14,7 @@ namespace Ellemex.MediaLibrary {
 	[Serializable()]
 	[System.Runtime.Serialization.DataContractAttribute(IsReference=true)]
 	[SuppressMessage("Microsoft.Naming", "CA1724:TypeNamesShouldNotMatchNamespaces", Justification = "renaming would require change to DB, so keep it for now")]
-	[System.Data.Objects.DataClasses.EdmEntityTypeAttribute(NamespaceName="Model", Name="Configuration")]
+	[System.Data.Entity.Core.Objects.DataClasses.EdmEntityTypeAttribute(NamespaceName="Model", Name="Configuration")]
 	public class Configuration : EntityBase {
 		
 		#region Static Creation
@@ -43,7 +43,7 @@ namespace Ellemex.MediaLibrary {
 			}
 			set {
 				this.ReportPropertyChanging("PKConfiguration");
-				this._PKConfiguration = global::System.Data.Objects.DataClasses.StructuralObject.SetValidValue(value);
+				this._PKConfiguration = global::System.Data.Entity.Core.Objects.DataClasses.StructuralObject.SetValidValue(value);
 				this.ReportPropertyChanged("PKConfiguration");
 			}
 		}
@@ -60,7 +60,7 @@ namespace Ellemex.MediaLibrary {
 			}
 			set {
 				this.ReportPropertyChanging("Key");
-				this._Key = global::System.Data.Objects.DataClasses.StructuralObject.SetValidValue(value, false);
+				this._Key = global::System.Data.Entity.Core.Objects.DataClasses.StructuralObject.SetValidValue(value, false);
 				this.ReportPropertyChanged("Key");
 			}
 		}
@@ -77,7 +77,7 @@ namespace Ellemex.MediaLibrary {
 			}
 			set {
 				this.ReportPropertyChanging("Value");
-				this._Value = global::System.Data.Objects.DataClasses.StructuralObject.SetValidValue(value, true);
+				this._Value = global::System.Data.Entity.Core.Objects.DataClasses.StructuralObject.SetValidValue(value, true);
 				this.ReportPropertyChanged("Value");
 			}
 		}

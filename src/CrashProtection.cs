@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System.IO;
 using System.Diagnostics;
 using System.Threading;
@@ -194,7 +194,7 @@ namespace Ellemex.MediaLibrary
 
                 // A missing or too-short file raises an IOException subclass, which is caught
                 // below and treated as nothing to repair.
-                using (BinaryReader reader = new BinaryReader(new FileStream(recoveryInfo.FilePath, FileMode.Open, FileAccess.Read)))
+                using (BinaryReader reader = new BinaryReader(new FileStream(recoveryInfo.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
                     fileKey = reader.ReadInt64();
                 }
@@ -239,7 +239,7 @@ namespace Ellemex.MediaLibrary
             {
                 RecoveryInfo recoveryInfo = GetRecoveryInfo(uniqueName);
 
-                using (BinaryReader reader = new BinaryReader(new FileStream(recoveryInfo.FilePath, FileMode.Open, FileAccess.Read)))
+                using (BinaryReader reader = new BinaryReader(new FileStream(recoveryInfo.FilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
                 {
                     filePath = reader.ReadString();
                 }

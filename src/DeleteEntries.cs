@@ -2,7 +2,7 @@ namespace Ellemex.MediaLibrary
 {
     using System;
     using System.Collections.Generic;
-    using System.Data.Objects;
+    using System.Data.Entity.Core.Objects;
     using System.Globalization;
     using System.IO;
     using System.Linq;

@@ -3,8 +3,8 @@ namespace Ellemex.MediaLibrary {
     using System.Collections.Generic;
     using System.Diagnostics;
     using System.Linq;
-    using System.Data.Objects;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.Objects;
+    using System.Data.Entity.Core.Objects.DataClasses;
     using System.Runtime.Serialization;
     using System.Runtime.Serialization.Json;
     using Ellemex.Library.Extensions;

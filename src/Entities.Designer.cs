@@ -1,5 +1,5 @@
 namespace Ellemex.MediaLibrary {
-    public partial class Entities : global::System.Data.Objects.ObjectContext {
+    public partial class Entities : global::System.Data.Entity.Core.Objects.ObjectContext {
         #region Zusätzliche Konstruktoren
         /// <summary>
         /// Initialisiert ein neues Objekt vom Typ "Entities".  
@@ -18,7 +18,7 @@ namespace Ellemex.MediaLibrary {
         /// Initialisiert ein neues Objekt des Typs "Entities", indem eine EntityConnection verwendet wird.
         /// </summary>
         public Entities(
-            global::System.Data.EntityClient.EntityConnection connection) : base(connection, "Entities") {
+            global::System.Data.Entity.Core.EntityClient.EntityConnection connection) : base(connection, "Entities") {
             OnContextCreated();
         }
         #endregion
@@ -30,180 +30,180 @@ namespace Ellemex.MediaLibrary {
         /// Geben Sie hier den Entity-Set-Namen von ObjectQuery<Drive>.EntitySet-Stammabfrage per Namen ein. Beispiel: context.Customer . Abrufen einer ObjectSet<Type>.EntitySet-Stammabfrage per Typ: context.GetObjectSet<Type>().
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        public global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Drive> Drive
+        public global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Drive> Drive
         {
             get
             {
                 if ((_Drive == null))
                 {
-                    _Drive = CreateQuery<global::Ellemex.MediaLibrary.Drive>("[Drive]", new global::System.Data.Objects.ObjectParameter[0]);
+                    _Drive = CreateQuery<global::Ellemex.MediaLibrary.Drive>("[Drive]", new global::System.Data.Entity.Core.Objects.ObjectParameter[0]);
                 }
                 return _Drive;
             }
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        private global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Drive> _Drive;
+        private global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Drive> _Drive;
 
         /// <summary>
         /// Geben Sie hier den Entity-Set-Namen von ObjectQuery<File>.EntitySet-Stammabfrage per Namen ein. Beispiel: context.Customer . Abrufen einer ObjectSet<Type>.EntitySet-Stammabfrage per Typ: context.GetObjectSet<Type>().
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        public global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.File> File
+        public global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.File> File
         {
             get
             {
                 if ((_File == null))
                 {
-                    _File = CreateQuery<global::Ellemex.MediaLibrary.File>("[File]", new global::System.Data.Objects.ObjectParameter[0]);
+                    _File = CreateQuery<global::Ellemex.MediaLibrary.File>("[File]", new global::System.Data.Entity.Core.Objects.ObjectParameter[0]);
                 }
                 return _File;
             }
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        private global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.File> _File;
+        private global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.File> _File;
 
         /// <summary>
         /// Geben Sie hier den Entity-Set-Namen von ObjectQuery<Folder>.EntitySet-Stammabfrage per Namen ein. Beispiel: context.Customer . Abrufen einer ObjectSet<Type>.EntitySet-Stammabfrage per Typ: context.GetObjectSet<Type>().
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        public global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Folder> Folder
+        public global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Folder> Folder
         {
             get
             {
                 if ((_Folder == null))
                 {
-                    _Folder = CreateQuery<global::Ellemex.MediaLibrary.Folder>("[Folder]", new global::System.Data.Objects.ObjectParameter[0]);
+                    _Folder = CreateQuery<global::Ellemex.MediaLibrary.Folder>("[Folder]", new global::System.Data.Entity.Core.Objects.ObjectParameter[0]);
                 }
                 return _Folder;
             }
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        private global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Folder> _Folder;
+        private global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Folder> _Folder;
 
         /// <summary>
         /// Geben Sie hier den Entity-Set-Namen von ObjectQuery<Playlist>.EntitySet-Stammabfrage per Namen ein. Beispiel: context.Customer . Abrufen einer ObjectSet<Type>.EntitySet-Stammabfrage per Typ: context.GetObjectSet<Type>().
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        public global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Playlist> Playlist
+        public global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Playlist> Playlist
         {
             get
             {
                 if ((_Playlist == null))
                 {
-                    _Playlist = CreateQuery<global::Ellemex.MediaLibrary.Playlist>("[Playlist]", new global::System.Data.Objects.ObjectParameter[0]);
+                    _Playlist = CreateQuery<global::Ellemex.MediaLibrary.Playlist>("[Playlist]", new global::System.Data.Entity.Core.Objects.ObjectParameter[0]);
                 }
                 return _Playlist;
             }
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        private global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Playlist> _Playlist;
+        private global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Playlist> _Playlist;
 
         /// <summary>
         /// Geben Sie hier den Entity-Set-Namen von ObjectQuery<PlaylistFile>.EntitySet-Stammabfrage per Namen ein. Beispiel: context.Customer . Abrufen einer ObjectSet<Type>.EntitySet-Stammabfrage per Typ: context.GetObjectSet<Type>().
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        public global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.PlaylistFile> PlaylistFile
+        public global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.PlaylistFile> PlaylistFile
         {
             get
             {
                 if ((_PlaylistFile == null))
                 {
-                    _PlaylistFile = CreateQuery<global::Ellemex.MediaLibrary.PlaylistFile>("[PlaylistFile]", new global::System.Data.Objects.ObjectParameter[0]);
+                    _PlaylistFile = CreateQuery<global::Ellemex.MediaLibrary.PlaylistFile>("[PlaylistFile]", new global::System.Data.Entity.Core.Objects.ObjectParameter[0]);
                 }
                 return _PlaylistFile;
             }
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        private global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.PlaylistFile> _PlaylistFile;
+        private global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.PlaylistFile> _PlaylistFile;
 
         /// <summary>
         /// Geben Sie hier den Entity-Set-Namen von ObjectQuery<Slideshow>.EntitySet-Stammabfrage per Namen ein. Beispiel: context.Customer . Abrufen einer ObjectSet<Type>.EntitySet-Stammabfrage per Typ: context.GetObjectSet<Type>().
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        public global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Slideshow> Slideshow
+        public global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Slideshow> Slideshow
         {
             get
             {
                 if ((_Slideshow == null))
                 {
-                    _Slideshow = CreateQuery<global::Ellemex.MediaLibrary.Slideshow>("[Slideshow]", new global::System.Data.Objects.ObjectParameter[0]);
+                    _Slideshow = CreateQuery<global::Ellemex.MediaLibrary.Slideshow>("[Slideshow]", new global::System.Data.Entity.Core.Objects.ObjectParameter[0]);
                 }
                 return _Slideshow;
             }
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        private global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Slideshow> _Slideshow;
+        private global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Slideshow> _Slideshow;
 
         /// <summary>
         /// Geben Sie hier den Entity-Set-Namen von ObjectQuery<SlideshowFile>.EntitySet-Stammabfrage per Namen ein. Beispiel: context.Customer . Abrufen einer ObjectSet<Type>.EntitySet-Stammabfrage per Typ: context.GetObjectSet<Type>().
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        public global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.SlideshowFile> SlideshowFile
+        public global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.SlideshowFile> SlideshowFile
         {
             get
             {
                 if ((_SlideshowFile == null))
                 {
-                    _SlideshowFile = CreateQuery<global::Ellemex.MediaLibrary.SlideshowFile>("[SlideshowFile]", new global::System.Data.Objects.ObjectParameter[0]);
+                    _SlideshowFile = CreateQuery<global::Ellemex.MediaLibrary.SlideshowFile>("[SlideshowFile]", new global::System.Data.Entity.Core.Objects.ObjectParameter[0]);
                 }
                 return _SlideshowFile;
             }
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        private global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.SlideshowFile> _SlideshowFile;
+        private global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.SlideshowFile> _SlideshowFile;
 
         /// <summary>
         /// Geben Sie hier den Entity-Set-Namen von ObjectQuery<FileGroupedByMediaKindView>.EntitySet-Stammabfrage per Namen ein. Beispiel: context.Customer . Abrufen einer ObjectSet<Type>.EntitySet-Stammabfrage per Typ: context.GetObjectSet<Type>().
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        internal global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.FileGroupedByMediaKindView> FileGroupedByMediaKindView
+        internal global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.FileGroupedByMediaKindView> FileGroupedByMediaKindView
         {
             get
             {
                 if ((_FileGroupedByMediaKindView == null))
                 {
-                    _FileGroupedByMediaKindView = CreateQuery<global::Ellemex.MediaLibrary.FileGroupedByMediaKindView>("[FileGroupedByMediaKindView]", new global::System.Data.Objects.ObjectParameter[0]);
+                    _FileGroupedByMediaKindView = CreateQuery<global::Ellemex.MediaLibrary.FileGroupedByMediaKindView>("[FileGroupedByMediaKindView]", new global::System.Data.Entity.Core.Objects.ObjectParameter[0]);
                 }
                 return _FileGroupedByMediaKindView;
             }
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        private global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.FileGroupedByMediaKindView> _FileGroupedByMediaKindView;
+        private global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.FileGroupedByMediaKindView> _FileGroupedByMediaKindView;
         /// <summary>
         /// Geben Sie hier den Entity-Set-Namen von ObjectQuery<FolderConfiguration>.EntitySet-Stammabfrage per Namen ein. Beispiel: context.Customer . Abrufen einer ObjectSet<Type>.EntitySet-Stammabfrage per Typ: context.GetObjectSet<Type>().
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        internal global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.FolderConfiguration> FolderConfiguration
+        public global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.FolderConfiguration> FolderConfiguration
         {
             get
             {
                 if ((_FolderConfiguration == null))
                 {
-                    _FolderConfiguration = CreateQuery<global::Ellemex.MediaLibrary.FolderConfiguration>("[FolderConfiguration]", new global::System.Data.Objects.ObjectParameter[0]);
+                    _FolderConfiguration = CreateQuery<global::Ellemex.MediaLibrary.FolderConfiguration>("[FolderConfiguration]", new global::System.Data.Entity.Core.Objects.ObjectParameter[0]);
                 }
                 return _FolderConfiguration;
             }
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        private global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.FolderConfiguration> _FolderConfiguration;
+        private global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.FolderConfiguration> _FolderConfiguration;
 
         /// <summary>
         /// Geben Sie hier den Entity-Set-Namen von ObjectQuery<Configuration>.EntitySet-Stammabfrage per Namen ein. Beispiel: context.Customer . Abrufen einer ObjectSet<Type>.EntitySet-Stammabfrage per Typ: context.GetObjectSet<Type>().
         /// </summary>
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        public global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Configuration> Configuration
+        public global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Configuration> Configuration
         {
             get
             {
                 if ((_Configuration == null))
                 {
-                    _Configuration = CreateQuery<global::Ellemex.MediaLibrary.Configuration>("[Configuration]", new global::System.Data.Objects.ObjectParameter[0]);
+                    _Configuration = CreateQuery<global::Ellemex.MediaLibrary.Configuration>("[Configuration]", new global::System.Data.Entity.Core.Objects.ObjectParameter[0]);
                 }
                 return _Configuration;
             }
         }
         [global::System.CodeDom.Compiler.GeneratedCodeAttribute("System.Data.Entity.Design.EntityClassGenerator", "4.0.0.0")]
-        private global::System.Data.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Configuration> _Configuration;
+        private global::System.Data.Entity.Core.Objects.ObjectQuery<global::Ellemex.MediaLibrary.Configuration> _Configuration;
 
         #endregion
 

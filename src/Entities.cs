@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Objects;
+using System.Data.Entity;
+using System.Data.Entity.Core;
+using System.Data.Entity.Core.Objects;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -248,7 +250,7 @@ namespace Ellemex.MediaLibrary
                     }
                     catch (System.Data.SQLite.SQLiteException exc)
                     {
-                        if (exc.ErrorCode == System.Data.SQLite.SQLiteErrorCode.Busy)
+                        if (exc.ResultCode == System.Data.SQLite.SQLiteErrorCode.Busy)
                         {
                             // Database locked: retry, blocking up to 3 minutes.
                             if (!fullResolveMode)

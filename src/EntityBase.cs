@@ -1,6 +1,7 @@
 using System;
-using System.Data.Objects.DataClasses;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects.DataClasses;
+using System.Data.Entity;
+using System.Data.Entity.Core.Objects;
 using System.Data;
 
 namespace Ellemex.MediaLibrary

@@ -1,6 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
-using System.Data.Objects.DataClasses;
+using System.Data.Entity.Core.Objects.DataClasses;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -707,6 +707,14 @@ namespace Ellemex.MediaLibrary
             }
         }
 
+        /// <summary>
+        /// Saves the library that holds this file.
+        /// </summary>
+        public void Save()
+        {
+            this.MediaLibrary.Save();
+        }
+
         public bool IsSourceUpdating
         {
             get { return sourceUpdatingCounter > 0; }
@@ -853,7 +861,7 @@ namespace Ellemex.MediaLibrary
             UpdateMetadataFrom(MetadataProvider.Create(Uri));
         }
 
-        protected override void OnRemoveDependentEntitiesFromContext(System.Data.Objects.ObjectStateEntry stateEntry)
+        protected override void OnRemoveDependentEntitiesFromContext(System.Data.Entity.Core.Objects.ObjectStateEntry stateEntry)
         {
             base.OnRemoveDependentEntitiesFromContext(stateEntry);
             RemovePlaylistFiles();

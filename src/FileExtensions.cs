@@ -183,7 +183,7 @@ namespace Ellemex.MediaLibrary
             {
                 return MediaKind.Document;
             }
-            return FileExtensionsSmm.GuessMediaKindByExtension(fileName);             
+            return (MediaKind)FileExtensionsSmm.GuessMediaKindByExtension(fileName);             
         }
 
         /// <summary>
@@ -204,7 +204,7 @@ namespace Ellemex.MediaLibrary
         /// <param name="uri">The URI.</param>
         /// <returns></returns>
         /// <exception cref="System.ArgumentNullException"></exception>
-        public static ThumbnailExtraction GetThumbnailExtractionMode(this Uri uri)
+        public static Ellemex.Framework.SmmContracts.ThumbnailExtraction GetThumbnailExtractionMode(this Uri uri)
         {
             if (uri == null)
             {
@@ -212,15 +212,15 @@ namespace Ellemex.MediaLibrary
             }
 
             // The file scheme and every other scheme not tested below keep UseMetadata.
-            var extraction = ThumbnailExtraction.UseMetadata;
+            var extraction = Ellemex.Framework.SmmContracts.ThumbnailExtraction.UseMetadata;
 
             if (uri.OriginalString.StartsWith("wifi://", StringComparison.OrdinalIgnoreCase))
             {
-                extraction = ThumbnailExtraction.OnlyMetadata;
+                extraction = Ellemex.Framework.SmmContracts.ThumbnailExtraction.OnlyMetadata;
             }
             else if (uri.OriginalString.StartsWith("wpd://", StringComparison.OrdinalIgnoreCase))
             {
-                extraction = ThumbnailExtraction.OnlyMetadata;
+                extraction = Ellemex.Framework.SmmContracts.ThumbnailExtraction.OnlyMetadata;
             }
 
             return extraction;

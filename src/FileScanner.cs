@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
@@ -98,7 +98,7 @@ namespace Ellemex.MediaLibrary
         /// </summary>
         public FileScannerSettings Settings
         {
-            get { return settings; }
+            get { return mediaLibrary.FileScannerSettings ?? settings; }
         }
 
         /// <summary>
@@ -515,11 +515,11 @@ namespace Ellemex.MediaLibrary
                 case MediaKind.Image:
                     // The comparison is strict: a file exactly at the minimum size is kept. Kinds
                     // other than image, video and music are never too small.
-                    return Settings.SkipSmallImageFiles && size < FileScannerSettings.MinimalImageSize;
+                    return Settings.SkipSmallFiles && size < FileScannerSettings.ImageSizeThreshold;
                 case MediaKind.Video:
-                    return Settings.SkipSmallVideoFiles && size < FileScannerSettings.MinimalVideoSize;
+                    return Settings.SkipSmallFiles && size < FileScannerSettings.VideoSizeThreshold;
                 case MediaKind.Music:
-                    return Settings.SkipSmallMusicFiles && size < FileScannerSettings.MinimalMusicSize;
+                    return Settings.SkipSmallFiles && size < FileScannerSettings.MusicSizeThreshold;
                 default:
                     return false;
             }

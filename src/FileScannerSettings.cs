@@ -33,7 +33,35 @@ namespace Ellemex.MediaLibrary
             IncludeWindowsLibrary = includeWindowsLibrary;
         }
 
+        /// <summary>
+        /// The settings that the library holds, or those stored in its configuration when it
+        /// holds none.
+        /// </summary>
+        public FileScannerSettings(MediaLibrary mediaLibrary)
+        {
+            var held = mediaLibrary.FileScannerSettings ?? Load(mediaLibrary);
+            SkipSmallFiles = held.SkipSmallFiles;
+            IncludeWindowsLibrary = held.IncludeWindowsLibrary;
+        }
+
         public bool SkipSmallFiles { get; private set; }
+
+        /// <summary>
+        /// While small files are skipped, those already in the library are removed.
+        /// </summary>
+        public bool RemoveSmallFiles
+        {
+            get { return SkipSmallFiles; }
+        }
+
+        /// <summary>
+        /// While small files are not skipped, the folders are scanned again to add those skipped
+        /// before.
+        /// </summary>
+        public bool RescanFiles
+        {
+            get { return !SkipSmallFiles; }
+        }
 
         public bool IncludeWindowsLibrary { get; private set; }
 

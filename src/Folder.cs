@@ -2,7 +2,7 @@ namespace Ellemex.MediaLibrary
 {
     using System;
     using System.Collections.Generic;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.Objects.DataClasses;
     using System.Linq;
     using System.Linq.Expressions;
     using System.Runtime.Serialization;
@@ -207,7 +207,7 @@ namespace Ellemex.MediaLibrary
             }
         }
 
-        protected override void OnRemoveDependentEntitiesFromContext(System.Data.Objects.ObjectStateEntry stateEntry)
+        protected override void OnRemoveDependentEntitiesFromContext(System.Data.Entity.Core.Objects.ObjectStateEntry stateEntry)
         {
             base.OnRemoveDependentEntitiesFromContext(stateEntry);
 

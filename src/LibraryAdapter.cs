@@ -8,10 +8,11 @@ using Ellemex.MediaLibrary.FolderManagement;
 using Ellemex.TaskSchedulerLib;
 using System.Threading;
 using System.Data;
-using System.Data.Objects;
+using System.Data.Entity.Core;
+using System.Data.Entity.Core.Objects;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
-using System.Data.EntityClient;
+using System.Data.Entity.Core.EntityClient;
 
 namespace Ellemex.MediaLibrary
 {
@@ -547,6 +548,15 @@ namespace Ellemex.MediaLibrary
                 // thread.
                 this.thread = new ForegroundThreadWithDispatcher("MediaLibraryAdapter.DatabaseDispatcherThread", ApartmentState.MTA);
             }
+        }
+
+        /// <summary>
+        /// Receives an exception of the shared media services that a library job ran into; the
+        /// host may override this to react to it.
+        /// </summary>
+        public virtual void ProcessSmmException(Exception ex)
+        {
+            Trace.TraceError("{0} shared media services: {1}", this, ex);
         }
 
         public virtual bool IsMediaKindSupported(MediaKind mediaKind)

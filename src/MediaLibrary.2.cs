@@ -13,7 +13,7 @@ namespace Ellemex.MediaLibrary
     /// </summary>
     public enum TaskPriority
     {
-        Foreground, Background
+        Foreground, Background, Immediate
     }
 
     /// <summary>

@@ -3,8 +3,8 @@ namespace Ellemex.MediaLibrary
     using System;
     using System.Collections.Generic;
     using System.Configuration;
-    using System.Data.EntityClient;
-    using System.Data.Objects;
+    using System.Data.Entity.Core.EntityClient;
+    using System.Data.Entity.Core.Objects;
     using System.Data.SQLite;
     using System.Diagnostics;
     using System.Diagnostics.CodeAnalysis;
@@ -191,6 +191,12 @@ namespace Ellemex.MediaLibrary
         public event EventHandler<DriveRenameEventArgs> DriveRenamed;
 
         /// <summary>
+        /// Occurs when the files of an event (a folder label) got another event name; the argument
+        /// is the old name.
+        /// </summary>
+        public event EventHandler<string> EventChanged;
+
+        /// <summary>
         /// Occurs when the drive state has been updated.
         /// </summary>
         public event EventHandler<EventArgs> DriveStateUpdated;
@@ -236,7 +242,7 @@ namespace Ellemex.MediaLibrary
         /// key. Listeners that have been collected are removed after the loop, because the list
         /// cannot change while it is enumerated.
         /// </summary>
-        private void ReportChanges(File file)
+        internal void ReportChanges(File file)
         {
             if (file == null)
             {
@@ -661,6 +667,38 @@ namespace Ellemex.MediaLibrary
                 // The relative URI text uses '/' separators and always ends with '/'.
                 return uriDriveNamePart.MakeRelativeUri(folderUri).ToString().AddTrailingAltDirectorySeparator();
             }
+        }
+
+        /// <summary>
+        /// Gets the drive name part of a local path.
+        /// </summary>
+        public static string GetDriveNamePart(string path)
+        {
+            return GetLocalDriveNamePart(path);
+        }
+
+        /// <summary>
+        /// Gets the file name part, without the extension, of a local file path.
+        /// </summary>
+        public static string GetFileNamePart(string filePath)
+        {
+            return GetLocalFileNamePart(filePath);
+        }
+
+        /// <summary>
+        /// Gets the folder name part of a local folder path.
+        /// </summary>
+        public static string GetFolderNamePart(string folderPath)
+        {
+            return GetLocalFolderNamePart(folderPath);
+        }
+
+        /// <summary>
+        /// Gets the extension part, with its dot, of a local file path.
+        /// </summary>
+        public static string GetExtensionPart(string filePath)
+        {
+            return Path.GetExtension(filePath);
         }
 
         /// <summary>
@@ -1269,7 +1307,7 @@ namespace Ellemex.MediaLibrary
 
                 using (SQLiteDataReader read = command.ExecuteReader(System.Data.CommandBehavior.SingleRow))
                 {
-                    if (read.HasRows)
+                    if (read.Read())
                     {
                         var userVersion = (int)(long)read[0];
                         actualVersion = new Version(userVersion, 0);
@@ -1290,7 +1328,7 @@ namespace Ellemex.MediaLibrary
 
                 using (SQLiteDataReader read = command.ExecuteReader(System.Data.CommandBehavior.SingleRow))
                 {
-                    if (read.HasRows)
+                    if (read.Read())
                     {
                         if (read[0] is string versionString)
                         {
@@ -1393,7 +1431,7 @@ namespace Ellemex.MediaLibrary
             if (e.IsDiskFull == false)
             {
                 var sqliteException = DiskFullHandler.FindException<System.Data.SQLite.SQLiteException>(e.Exception);
-                if (sqliteException != null && sqliteException.ErrorCode == SQLiteErrorCode.Full)
+                if (sqliteException != null && sqliteException.ResultCode == SQLiteErrorCode.Full)
                 {
                     e.IsDiskFull = true;
                     e.Path = this.dataStoreFilePath;
@@ -1616,6 +1654,15 @@ namespace Ellemex.MediaLibrary
         public DispatcherOperation BeginInvoke<TA>(DispatcherPriority priority, TA arg, Action<MediaLibrary, TA> action)
         {
             return this.Dispatcher.BeginInvoke(priority, new Action(() => action(this, arg)));
+        }
+
+        internal void ReportEventChanged(string oldEventName)
+        {
+            var handler = this.EventChanged;
+            if (handler != null)
+            {
+                handler(this, oldEventName);
+            }
         }
 
         internal void ReportPlaylistFilesChanged(IEnumerable<PlaylistFile> deletedPlaylistFiles)

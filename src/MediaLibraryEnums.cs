@@ -20,6 +20,13 @@ namespace Ellemex.MediaLibrary
         HasThumbnail = 1,
         NoThumbnail = 2,
         ExtractionCrashed = 3,
+
+        // Other names of the same states: pending extraction, and no extraction needed.
+        None = ExtractAsynchronously,
+        NotCreated = ExtractAsynchronously,
+        Completed = NoThumbnail,
+        Success = NoThumbnail,
+        NotNeeded = NoThumbnail,
     }
 
     public enum MetadataState

@@ -26,7 +26,7 @@ namespace Ellemex.MediaLibrary
                 {
                     // Opened lazily on first use, so no log file is created until something is
                     // written.
-                    writer = new BinaryWriter(new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.Write));
+                    writer = new BinaryWriter(new FileStream(FilePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read));
                 }
                 return writer;
             }

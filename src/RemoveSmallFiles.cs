@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Objects;
+using System.Data.Entity;
+using System.Data.Entity.Core.Objects;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -74,9 +75,9 @@ namespace Ellemex.MediaLibrary
             // With a skip setting off the threshold is 1, so only entries of size 0 match; with it
             // on, anything below the configured minimum matches, e.g. 500 bytes against a 1024
             // minimum.
-            queryParameter.MinImageSize = Settings.SkipSmallImageFiles ? FileScannerSettings.MinimalImageSize : 1;
-            queryParameter.MinMusicSize = Settings.SkipSmallMusicFiles ? FileScannerSettings.MinimalMusicSize : 1;
-            queryParameter.MinVideoSize = Settings.SkipSmallVideoFiles ? FileScannerSettings.MinimalVideoSize : 1;
+            queryParameter.MinImageSize = Settings.SkipSmallFiles ? FileScannerSettings.ImageSizeThreshold : 1;
+            queryParameter.MinMusicSize = Settings.SkipSmallFiles ? FileScannerSettings.MusicSizeThreshold : 1;
+            queryParameter.MinVideoSize = Settings.SkipSmallFiles ? FileScannerSettings.VideoSizeThreshold : 1;
             // The query is deferred; it only runs when enumerated on the dispatcher thread.
             IQueryable<File> smallFilesQuery = CompiledSmallFilesQuery(this.MediaLibrary.Entities, queryParameter);
 

@@ -3,7 +3,8 @@ namespace Ellemex.MediaLibrary
     using System;
     using System.Collections.Generic;
     using System.Data;
-    using System.Data.Objects;
+    using System.Data.Entity;
+    using System.Data.Entity.Core.Objects;
     using System.Diagnostics;
     using System.Globalization;
     using System.IO;

@@ -2,8 +2,8 @@ namespace Ellemex.MediaLibrary
 {
     using System;
     using System.Collections.Generic;
-    using System.Data.Objects;
-    using System.Data.Objects.DataClasses;
+    using System.Data.Entity.Core.Objects;
+    using System.Data.Entity.Core.Objects.DataClasses;
     using System.Diagnostics;
     using System.Diagnostics.CodeAnalysis;
     using System.IO;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Data.Objects;
+using System.Data.Entity.Core.Objects;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using System.Threading;
@@ -18,6 +18,7 @@ namespace Ellemex.MediaLibrary
 
         protected override void InternalExecute()
         {
+            ThumbnailCrashProtection.CheckAndRepair(base.MediaLibrary);
             Dispatcher currentDispatcher = Dispatcher.CurrentDispatcher;
             (base.MediaLibrary.Dispatcher).TryInvoke(DispatcherPriority.SystemIdle, new Action(delegate()
             {
@@ -51,7 +52,10 @@ namespace Ellemex.MediaLibrary
 
                 // The new state is only held on the task here; the entity is written on the
                 // dispatcher thread in SaveThumbnailState.
-                task.ThumbnailState = task.File.UpdateThumbnail(task.Uri);
+                using (new ThumbnailCrashProtection(task.File.PKFile))
+                {
+                    task.ThumbnailState = task.File.UpdateThumbnail(task.Uri);
+                }
                 batch.Add(task);
 
                 // Saves every 43 items, so results show up progressively and a stop loses at most

@@ -79,7 +79,7 @@ namespace Ellemex.MediaLibrary
         }
 
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Exception is caught to allow application to continue working")]
-        public static Uri CreateThumbnailWithSmm(MediaObjectId sourceId, Ellemex.Framework.SmmContracts.ThumbnailSize size, DateTime fileModificationTime, ThumbnailExtraction extractionMode)
+        public static Uri CreateThumbnailWithSmm(MediaObjectId sourceId, Ellemex.Framework.SmmContracts.ThumbnailSize size, DateTime fileModificationTime, Ellemex.Framework.SmmContracts.ThumbnailExtraction extractionMode)
         {
 #if PERF
             using (Profiler.CreateSample("ThumbnailExtractor.CreateThumbnailWithSmm"))
@@ -95,7 +95,7 @@ namespace Ellemex.MediaLibrary
                     {
                         var uri = storagePath.FindUri();
                         var filePath = uri.LocalPath;
-                        if (!File.Exists(filePath))
+                        if (!System.IO.File.Exists(filePath))
                         {
                             Directory.CreateDirectory(Path.GetDirectoryName(filePath));
                             using (var fileStream = new FileStream(
@@ -132,7 +132,7 @@ namespace Ellemex.MediaLibrary
         }
 
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Exception is caught to allow application to continue working")]
-        public static Stream GetThumbnailStreamFromSmm(MediaObjectId sourceId, Ellemex.Framework.SmmContracts.ThumbnailSize size, DateTime fileModificationTime, ThumbnailExtraction extractionMode)
+        public static Stream GetThumbnailStreamFromSmm(MediaObjectId sourceId, Ellemex.Framework.SmmContracts.ThumbnailSize size, DateTime fileModificationTime, Ellemex.Framework.SmmContracts.ThumbnailExtraction extractionMode)
         {
 #if PERF
             using (Profiler.CreateSample("ThumbnailExtractor.GetThumbnailStreamFromSmm"))
@@ -164,7 +164,7 @@ namespace Ellemex.MediaLibrary
         }
 
         [SuppressMessage("Microsoft.Design", "CA1031:DoNotCatchGeneralExceptionTypes", Justification = "Exception is caught to allow application to continue working")]
-        public static Stream GetThumbnailStreamFromOldSmm(MediaObjectId sourceId, Ellemex.Framework.SmmContracts.ThumbnailSize size, DateTime fileModificationTime, ThumbnailExtraction extractionMode)
+        public static Stream GetThumbnailStreamFromOldSmm(MediaObjectId sourceId, Ellemex.Framework.SmmContracts.ThumbnailSize size, DateTime fileModificationTime, Ellemex.Framework.SmmContracts.ThumbnailExtraction extractionMode)
         {
 #if PERF
             using (Profiler.CreateSample("ThumbnailExtractor.GetThumbnailStreamFromOldSmm"))
@@ -276,6 +276,40 @@ using (Profiler.CreateSample("CreateThumbnail"))
             return null;
         }
 
+        /// <summary>
+        /// Writes the large and the small thumbnail of the item to the given thumbnail files.
+        /// </summary>
+        /// <returns>HasThumbnail, or NoThumbnail when no thumbnail can be made of the item here.</returns>
+        public static ThumbnailState CreateThumbnail(Uri itemUri, Uri thumbnailUri, Uri smallThumbnailUri, MediaKind mediaKind)
+        {
+            if (WriteThumbnail(CreateThumbnail(itemUri, mediaKind, ThumbnailSize), thumbnailUri)
+                && WriteThumbnail(CreateThumbnail(itemUri, mediaKind, SmallThumbnailSize), smallThumbnailUri))
+            {
+                return ThumbnailState.HasThumbnail;
+            }
+
+            return ThumbnailState.NoThumbnail;
+        }
+
+        private static bool WriteThumbnail(Stream thumbnail, Uri thumbnailUri)
+        {
+            if (thumbnail == null)
+            {
+                return false;
+            }
+
+            using (thumbnail)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(thumbnailUri.LocalPath));
+                using (var fileStream = new FileStream(thumbnailUri.LocalPath, FileMode.Create, FileAccess.Write))
+                {
+                    thumbnail.CopyTo(fileStream);
+                }
+            }
+
+            return true;
+        }
+
         private static Stream InternalCreateThumbnail(Uri itemUri, int mediaKindValue, int width, int height)
         {
             if(MediaKind.Image == (MediaKind)mediaKindValue && itemUri.IsFile)
@@ -378,7 +412,7 @@ using (Profiler.CreateSample("CreateThumbnail"))
                 if (result != null)
                 {
                     ImageData image = new ImageData(result);
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(result);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(result)) System.Runtime.InteropServices.Marshal.ReleaseComObject(result);
                     return image;
                 }
 

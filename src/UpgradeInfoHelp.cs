@@ -344,9 +344,8 @@ namespace Ellemex.MediaLibrary
                             mediaLibrary.Entities.AddToConfiguration(Configuration.CreateConfiguration(additionalConfigName, "false"));
                         }
 
-                        mediaLibrary.Save(true);
-                    },
-                    System.Windows.Threading.DispatcherPriority.Normal);
+                        mediaLibrary.Save();
+                    });
 
                 // The content is copied into a new list, so a lazy or changing sequence from the
                 // caller cannot change the stored tasks later.
@@ -393,8 +392,7 @@ namespace Ellemex.MediaLibrary
                                 this.libraryDict.Add(library, contents);
                             }
                         }
-                    },
-                    System.Windows.Threading.DispatcherPriority.Normal);
+                    });
             }
 
             // isFaceNeededUpgrade is static, so once any library gets a MimeType task, every later
@@ -409,9 +407,8 @@ namespace Ellemex.MediaLibrary
                        // The value "false" makes the face engine treat every item as unprocessed,
                        // so all items go through it again.
                        mediaLibrary.Entities.AddToConfiguration(Configuration.CreateConfiguration(FaceUpgradeConfig, "false"));
-                       mediaLibrary.Save(true);
-                   },
-                   System.Windows.Threading.DispatcherPriority.Normal);
+                       mediaLibrary.Save();
+                   });
             }
         }
 
@@ -505,10 +502,9 @@ namespace Ellemex.MediaLibrary
                             // Only the stored flag changes. The in-memory list kept by this helper
                             // still holds the content until OnLibraryUpgraded removes the library.
                             value.Value = "true";
-                            mediaLibrary.Save(true);
+                            mediaLibrary.Save();
                         }
-                    },
-                    System.Windows.Threading.DispatcherPriority.Normal);
+                    });
         }
     }
 }

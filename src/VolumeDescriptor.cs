@@ -93,15 +93,16 @@ namespace Ellemex.MediaLibrary
 
             try
             {
+                // A local drive name is its root without the separator: "C:", or "" for "/".
+                if (Path.IsPathRooted(driveName + Path.DirectorySeparatorChar))
+                {
+                    return FromDriveInfo(new DriveInfo(driveName + Path.DirectorySeparatorChar));
+                }
+
                 if (driveName.Length < 2)
                 {
                     // Thrown inside the try so the catch below turns it into a null result.
                     throw new ArgumentException("Invalid format", "driveName");
-                }
-
-                if (driveName[1] == Path.VolumeSeparatorChar)
-                {
-                    return FromDriveInfo(new DriveInfo(driveName));
                 }
 
                 return FromVolumeUri(new Uri(driveName));
@@ -131,7 +132,7 @@ namespace Ellemex.MediaLibrary
                 // Drives that are not ready give null rather than throwing.
                 if (driveInfo.IsReady)
                 {
-                    var volumeInfo = VolumeIdPathMapper.GetVolumeInfo(new Uri(driveInfo.Name));
+                    var volumeInfo = VolumeIdPathMapper.GetVolumeInfo(new UriBuilder(Uri.UriSchemeFile, string.Empty, -1, driveInfo.Name).Uri);
                     if (volumeInfo != null)
                     {
                         return new VolumeDescriptor(volumeInfo);

@@ -695,10 +695,10 @@ namespace Ellemex.MediaLibrary
                 }
                 else
                 {
-                    if (File.Exists(_path))
-                        File.Delete(_path);
+                    if (System.IO.File.Exists(_path))
+                        System.IO.File.Delete(_path);
 
-                    File.Move(path, _path);
+                    System.IO.File.Move(path, _path);
                 }
 
                 var dest_path = new System.Collections.Generic.KeyValuePair<string, bool>(_path, isDirectory);
@@ -733,7 +733,7 @@ namespace Ellemex.MediaLibrary
                     if (item.Value.Value)
                         Directory.Move(item.Value.Key, item.Key);
                     else
-                        File.Move(item.Value.Key, item.Key);
+                        System.IO.File.Move(item.Value.Key, item.Key);
                 }
 
                 throw smmException; // It has no sense to rinit smm now. We are already in this exception and we are having problems. For that reason we throw it again..
@@ -859,7 +859,7 @@ namespace Ellemex.MediaLibrary
 
         internal static string GetDataStoreFilePath(string fileNamePrefix)
         {
-            return Ellemex.Framework.MediaLibrary.MediaLibrary.GetCurrentDatabaseFilePath(Ellemex.Framework.MediaLibrary.MediaLibrary.DefaultLibraryFolder, fileNamePrefix);
+            return Ellemex.MediaLibrary.MediaLibrary.GetCurrentDatabaseFilePath(fileNamePrefix);
         }
     }
 }

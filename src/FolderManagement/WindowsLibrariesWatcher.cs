@@ -8,19 +8,21 @@ namespace Ellemex.MediaLibrary.FolderManagement
     /// <summary>
     /// Watches for changes in library definitions of Windows(R).
     /// </summary>
-    public static class WindowsLibrariesWatcher
+    public class WindowsLibrariesWatcher : IDisposable
     {
-        private static FileSystemWatcher libraryDefinitionWatcher;
-        private static DispatcherTimer timer;
+        private FileSystemWatcher libraryDefinitionWatcher;
+        private DispatcherTimer timer;
 
-        public static event EventHandler<EventArgs> WindowsLibraryChanged;
+        public event EventHandler<EventArgs> WindowsLibraryChanged;
 
         /// <summary>
         /// Where libraries are unsupported, the timer and watcher stay null and the event never
         /// fires.
         /// </summary>
-        static WindowsLibrariesWatcher()
+        public WindowsLibrariesWatcher(Action onChanged)
         {
+            this.WindowsLibraryChanged += (sender, e) => onChanged();
+
             if (!WindowsLibraryHelper.AreLibrariesSupported)
             {
                 return;
@@ -47,22 +49,30 @@ namespace Ellemex.MediaLibrary.FolderManagement
             libraryDefinitionWatcher.EnableRaisingEvents = true;
         }
 
-        private static void libraryDefinitionWatcher_Changed(object sender, FileSystemEventArgs e)
+        private void libraryDefinitionWatcher_Changed(object sender, FileSystemEventArgs e)
         {
             // Start while running does not reset the countdown in a way that queues extra ticks;
             // one Tick follows.
             timer.Start();
         }
 
-        private static void timer_Event(object sender, EventArgs e)
+        private void timer_Event(object sender, EventArgs e)
         {
             // Stopped first, so the event fires once per burst.
             timer.Stop();
             var handler = WindowsLibraryChanged;
             if (handler != null)
             {
-                // Static event: the sender is always null.
-                handler(null, new EventArgs());
+                handler(this, new EventArgs());
+            }
+        }
+
+        public void Dispose()
+        {
+            if (libraryDefinitionWatcher != null)
+            {
+                libraryDefinitionWatcher.Dispose();
+                timer.Stop();
             }
         }
     }
