@@ -5,6 +5,7 @@ namespace Ellemex.MediaLibrary
     using System.IO;
     using System.Linq;
     using System.Threading;
+    using Ellemex.Library.Extensions;
 
     /// <summary>
     /// Reports volumes that appear or disappear. While anyone listens, the mounted volumes are
@@ -20,7 +21,7 @@ namespace Ellemex.MediaLibrary
 
         /// <summary>
         /// Occurs when a volume appears or disappears. The device name is the volume's mount
-        /// point without a trailing separator ("" for the root "/"). Raised on a pool thread.
+        /// point without a trailing separator, as drive names are kept. Raised on a pool thread.
         /// </summary>
         public static event EventHandler<DeviceChangedEventArgs> DeviceChanged
         {
@@ -59,7 +60,7 @@ namespace Ellemex.MediaLibrary
         {
             return new HashSet<string>(DriveInfo.GetDrives()
                 .Where(drive => drive.IsReady)
-                .Select(drive => drive.Name.TrimEnd(Path.DirectorySeparatorChar)));
+                .Select(drive => drive.Name.RemoveTrailingDirectorySeparator()));
         }
 
         private static void Poll(object state)

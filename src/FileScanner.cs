@@ -229,13 +229,13 @@ namespace Ellemex.MediaLibrary
             {
                 ProcessImmediately(new RemoveSmallFiles(this, mediaLibrary));
             }
-            // A rescan drops every queued task and the running work, then queues a full scan of
-            // all configured folders. unfinishedTasks is left as it is.
+            // A rescan drops the queued folder scans (not the deletions queued above) and the running
+            // work, then queues a full scan of all configured folders. unfinishedTasks is left as it is.
             if ( Settings.RescanFiles )
             {
                 lock ( scheduledTasks )
                 {
-                    scheduledTasks.Clear();
+                    scheduledTasks.RemoveAll(t => t.Priority == TaskPriority.Background);
                 }
                 StopCurrentTask();
                 StopThumbnailExtraction();
@@ -715,7 +715,7 @@ namespace Ellemex.MediaLibrary
                 // background tasks. Tasks keep their relative order within each group.
                 foreach ( var t in scheduledTasks )
                 {
-                    if ( t.Priority == TaskPriority.Immediate )
+                    if ( t.Priority == TaskPriority.Foreground )
                     {
                         newTasks.Add(t);
                     }
@@ -755,7 +755,7 @@ namespace Ellemex.MediaLibrary
 
         private bool IsAlreadyScanning ( Drive drive, string folderName )
         {
-            if ( currentTask != null && currentTask.IsScanning(drive, folderName) )
+            if ( currentTask != null && currentTask.State != TaskState.Finished && currentTask.IsScanning(drive, folderName) )
             {
                 return true;
             }

@@ -18,7 +18,12 @@ namespace Ellemex.MediaLibrary
 
         protected override void InternalExecute()
         {
-            ThumbnailCrashProtection.CheckAndRepair(base.MediaLibrary);
+            // A file key left in the recovery file by an extraction that crashed the last process.
+            if (Interlocked.Exchange(ref crashesChecked, 1) == 0)
+            {
+                ThumbnailCrashProtection.CheckAndRepair(base.MediaLibrary);
+            }
+
             Dispatcher currentDispatcher = Dispatcher.CurrentDispatcher;
             (base.MediaLibrary.Dispatcher).TryInvoke(DispatcherPriority.SystemIdle, new Action(delegate()
             {
@@ -101,6 +106,8 @@ namespace Ellemex.MediaLibrary
                 }
             }));
         }
+
+        private static int crashesChecked;
 
         private readonly List<ExtractionTask> extractionList = new List<ExtractionTask>();
 

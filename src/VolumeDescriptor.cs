@@ -93,7 +93,7 @@ namespace Ellemex.MediaLibrary
 
             try
             {
-                // A local drive name is its root without the separator: "C:", or "" for "/".
+                // A local drive name is a path root, with or without its separator: "C:", "/".
                 if (Path.IsPathRooted(driveName + Path.DirectorySeparatorChar))
                 {
                     return FromDriveInfo(new DriveInfo(driveName + Path.DirectorySeparatorChar));

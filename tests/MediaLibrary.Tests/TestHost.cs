@@ -1,3 +1,6 @@
+// The library keeps one adapter registry and one context per thread: tests run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Ellemex.MediaLibrary.Tests
 {
     using System;

@@ -134,4 +134,4 @@ END;
 
 INSERT INTO [Configuration] ([Key], [Value]) VALUES ('Database.Version.Version', '1.0');
 
-PRAGMA user_version = 0;
+PRAGMA user_version = 1;
