@@ -140,7 +140,10 @@ namespace ImageProcessLib
 
             ~ImageDataBuffer()
             {
-                this.handle.Free();
+                if (this.handle.IsAllocated)
+                {
+                    this.handle.Free();
+                }
             }
 
             public tagSIZE size { get; private set; }

@@ -29,8 +29,7 @@ namespace Ellemex.MediaLibrary.FolderManagement
         /// <param name="folderPath">The full path of the folder.</param>
         internal IndexedFolder(string folderPath)
         {
-            // The same split as the library's: "/home/a/Pictures" has the drive part "" and the
-            // folder part "/home/a/Pictures/".
+            // The library's own split, as the rows store it; the folder part ends with a separator.
             this.driveName = MediaLibrary.GetLocalDriveNamePart(folderPath);
             this.folderName = MediaLibrary.GetFolderNamePart(folderPath);
             ((IStateSource)this).CurrentState = new AddToDbState(this);
