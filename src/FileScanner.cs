@@ -808,7 +808,7 @@ namespace Ellemex.MediaLibrary
         {
             // Resets the handle so that anything waiting on SerializeFileIO blocks until Resume
             // sets it again.
-            //serializeFileIO.Reset();
+            serializeFileIO.Reset();
         }
 
         /// <summary>

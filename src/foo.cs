@@ -141,6 +141,7 @@ namespace Ellemex.MediaLibrary
                 this.suspendHandle = null;
                 if (suspendHandle != null)
                 {
+                    suspendHandle.Set(); // a suspended thread would otherwise wait on the disposed handle forever
                     suspendHandle.Dispose();
                 }
             }

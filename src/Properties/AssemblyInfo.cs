@@ -10,3 +10,5 @@ using System.Runtime.InteropServices;
 
 // The entity classes carry the EF mapping attributes; this marks the assembly as holding them.
 [assembly: EdmSchema]
+
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("MediaLibrary.Tests")]

@@ -49,13 +49,13 @@ namespace Ellemex.MediaLibrary.Tests
             var first = TestHost.MakeImage(Path.Combine(folder, "first.jpg"), 40, 30);
             var second = TestHost.MakeImage(Path.Combine(folder, "second.png"), 20, 10);
 
-            Assert.Single(adapter.Invoke(library => library.AddFiles(new[] { new Item(first), new Item(Path.Combine(folder, "missing.jpg")) }).ToList()));
+            Assert.Single(adapter.Invoke(library => library.AddFiles(new[] { new TestMediaItem(first), new TestMediaItem(Path.Combine(folder, "missing.jpg")) }).ToList()));
             adapter.Invoke(library =>
             {
                 library.Entities.File.Single().IsHidden = true;
                 library.Save();
             });
-            Assert.Equal(2, adapter.Invoke(library => library.AddFiles(new[] { new Item(first), new Item(second) { Width = 20 } }).Count()));
+            Assert.Equal(2, adapter.Invoke(library => library.AddFiles(new[] { new TestMediaItem(first), new TestMediaItem(second) { Width = 20 } }).Count()));
 
             adapter.Invoke(library =>
             {
@@ -74,7 +74,7 @@ namespace Ellemex.MediaLibrary.Tests
             var adapter = TestHost.Open();
             var folder = TestHost.NewFolder();
             var image = TestHost.MakeImage(Path.Combine(folder, "image.jpg"), 40, 30);
-            adapter.Invoke(library => library.AddFiles(new[] { new Item(image) }).ToList());
+            adapter.Invoke(library => library.AddFiles(new[] { new TestMediaItem(image) }).ToList());
 
             adapter.Invoke(library =>
             {
@@ -86,32 +86,6 @@ namespace Ellemex.MediaLibrary.Tests
                 Assert.Equal(0, library.Entities.File.Count());
             });
             adapter.Close();
-        }
-
-        private sealed class Item : IMediaItem
-        {
-            public Item(string path)
-            {
-                this.Uri = new Uri(path);
-                this.MediaKind = MediaKind.Picture;
-            }
-
-            public Uri Uri { get; private set; }
-            public MediaKind MediaKind { get; private set; }
-            public long FileSize { get; set; }
-            public string Artist { get; set; }
-            public string AlbumArtist { get; set; }
-            public string Title { get; set; }
-            public string Album { get; set; }
-            public string Genre { get; set; }
-            public TimeSpan Duration { get; set; }
-            public int? TrackNumber { get; set; }
-            public int? ProductionYear { get; set; }
-            public int? Width { get; set; }
-            public int? Height { get; set; }
-            public DateTime? ItemCreationTime { get; set; }
-            public DateTime FileModificationTime { get; set; }
-            public int? DiskNumber { get; set; }
         }
     }
 }

@@ -29,6 +29,35 @@ namespace Ellemex.MediaLibrary.Tests
         }
     }
 
+    /// <summary>
+    /// An item that a host hands to MediaLibrary.AddFiles.
+    /// </summary>
+    internal sealed class TestMediaItem : IMediaItem
+    {
+        public TestMediaItem(string path)
+        {
+            this.Uri = new Uri(path);
+            this.MediaKind = FileExtensions.GuessMediaKindByExtension(path);
+        }
+
+        public Uri Uri { get; private set; }
+        public MediaKind MediaKind { get; private set; }
+        public long FileSize { get; set; }
+        public string Artist { get; set; }
+        public string AlbumArtist { get; set; }
+        public string Title { get; set; }
+        public string Album { get; set; }
+        public string Genre { get; set; }
+        public TimeSpan Duration { get; set; }
+        public int? TrackNumber { get; set; }
+        public int? ProductionYear { get; set; }
+        public int? Width { get; set; }
+        public int? Height { get; set; }
+        public DateTime? ItemCreationTime { get; set; }
+        public DateTime FileModificationTime { get; set; }
+        public int? DiskNumber { get; set; }
+    }
+
     internal static class TestHost
     {
         public const LibraryFeatures DefaultFeatures = LibraryFeatures.FileScannerSettings | LibraryFeatures.IndexedFolderConfiguration | LibraryFeatures.Favorites;
