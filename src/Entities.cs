@@ -55,8 +55,9 @@ namespace Ellemex.MediaLibrary
                     if (entityBase != null)
                     {
                         // Entfernt die von den zu löschenden Dateien noch referenzierten Entities aus den ungespeicherten Daten.
-                        entityBase.RemoveDependentEntitiesFromContext(entry);
                         // Markiert das zu löschende File-Entity selbst als gelöscht.
+                        // The IsDeleted setter removes the dependents of a tracked entity, so they are
+                        // walked once; a second walk would read them from the store again.
                         entityBase.IsDeleted = true; // Damit kann im Benachrichtigungstext zwischen gelöschten und neu hinzugefügten Einträgen unterschieden werden.
                     }
                 }

@@ -967,11 +967,17 @@ namespace Ellemex.MediaLibrary
 
         private void RemovePlaylistFiles()
         {
-            var playlistFiles = PlaylistFileByFileKeyQuery.Invoke(Context, PKFile);
+            var playlistFiles = PlaylistFileByFileKeyQuery.Invoke(Context, PKFile).ToList();
 
             foreach (var playlistFile in playlistFiles)
             {
                 playlistFile.RemoveFromContext();
+            }
+
+            // Detached entries are not among the deleted ones that the save reports.
+            if (playlistFiles.Any())
+            {
+                this.MediaLibrary.ReportPlaylistFilesChanged(playlistFiles);
             }
         }
     }

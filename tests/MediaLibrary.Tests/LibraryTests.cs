@@ -105,8 +105,8 @@ namespace Ellemex.MediaLibrary.Tests
                 long folderKey = folder.PKFolder;
                 library.Entities.DeleteObject(folder);
                 library.Save();
-                Assert.Equal(file.PKFile, changes.Last().Deleted.Single().PKFile);
-                Assert.Equal(2, listener.Heard.Distinct().Count());
+                Assert.Same(file, changes.Last().Deleted.Single());
+                Assert.Equal(new object[] { file, file }, listener.Heard);
                 Assert.Equal(0, library.Entities.File.Count(f => f.FKFolder == folderKey));
             });
 

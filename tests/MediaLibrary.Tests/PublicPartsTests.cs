@@ -73,8 +73,10 @@ namespace Ellemex.MediaLibrary.Tests
                 Assert.True(playlist.Reposition());
                 lib.Save();
 
+                var first = entries[0].PlaylistFile;
                 lib.Entities.DeleteObject(files[0]);
                 lib.Save();
+                Assert.Equal(new[] { removed, first }, reported);
                 Assert.Equal(new[] { files[2].PKFile }, lib.Entities.PlaylistFile.Select(entry => entry.FKFile));
             });
             adapter.Close();
