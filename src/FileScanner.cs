@@ -715,7 +715,7 @@ namespace Ellemex.MediaLibrary
                 // background tasks. Tasks keep their relative order within each group.
                 foreach ( var t in scheduledTasks )
                 {
-                    if ( t.Priority == TaskPriority.Foreground )
+                    if ( t.Priority == TaskPriority.Immediate )
                     {
                         newTasks.Add(t);
                     }

@@ -13,7 +13,10 @@ namespace Ellemex.MediaLibrary
     /// </summary>
     public enum TaskPriority
     {
-        Foreground, Background, Immediate
+        Foreground, Background,
+
+        // The name ProcessImmediately uses for the tasks it puts first.
+        Immediate = Foreground
     }
 
     /// <summary>

@@ -57,10 +57,18 @@ namespace Ellemex.MediaLibrary
         }
 
         /// <summary>Executes inventorizing a folder.</summary>
+        private static int crashesChecked;
+
         protected override void InternalExecute()
         {
             object result;
             Dictionary<string, FileEntry> dictionary;
+
+            // A file path left in the recovery file by a metadata read that crashed the last process.
+            if (System.Threading.Interlocked.Exchange(ref crashesChecked, 1) == 0)
+            {
+                MetadataCrashProtection.CheckAndRepair(this.MediaLibrary);
+            }
 
             using (var sample = Profiler.CreateSample("ScanFolder.InternalExecute"))
             {
@@ -191,9 +199,9 @@ namespace Ellemex.MediaLibrary
 
         private Dictionary<string, FileEntry> GetFilesOfFolder()
         {
-            // Keys are full paths compared case-insensitively, matching FileInfo.FullName lookups
-            // in ScanSubFolder; a duplicate path throws from Add.
-            var mediaLibraryFilesDictionary = new Dictionary<string, FileEntry>(StringComparer.CurrentCultureIgnoreCase);
+            // Keys are full paths compared as the file system does (ignoring case only on Windows),
+            // matching FileInfo.FullName lookups in ScanSubFolder; a duplicate path throws from Add.
+            var mediaLibraryFilesDictionary = new Dictionary<string, FileEntry>(Path.DirectorySeparatorChar == '\\' ? StringComparer.CurrentCultureIgnoreCase : StringComparer.Ordinal);
             var mediaLibraryFiles = CompiledMediaLibraryFilesQuery(this.MediaLibrary.Entities, this.folderName, this.drive);
 
             foreach (FileEntry fileNameFolderEntry in mediaLibraryFiles)
