@@ -452,8 +452,6 @@ namespace Ellemex.Framework.SmmBasics
 namespace Ellemex.Framework.MediaLibrary.Helper
 {
     using System;
-    using System.Collections.Concurrent;
-    using System.Runtime.ExceptionServices;
     using System.Threading;
 
     /// <summary>
@@ -482,80 +480,21 @@ namespace Ellemex.Framework.MediaLibrary.Helper
     }
 
     /// <summary>
-    /// The one thread on which user configuration is saved. Invoke runs an action there and waits for it.
+    /// The one thread on which user configuration is saved. Invoke runs an action there and waits
+    /// for it; an exception of the action is thrown again to the caller.
     /// </summary>
-    public sealed class UserConfigThreadWithDispatcher
+    public sealed class UserConfigThreadWithDispatcher : Ellemex.Library.BackgroundThreadWithDispatcher
     {
         private static readonly UserConfigThreadWithDispatcher instance = new UserConfigThreadWithDispatcher();
 
-        private readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
-        private readonly Thread thread;
-
         private UserConfigThreadWithDispatcher()
+            : base("UserConfigThreadWithDispatcher", ApartmentState.MTA, ThreadPriority.Normal)
         {
-            this.thread = new Thread(this.Run)
-            {
-                Name = "UserConfigThreadWithDispatcher",
-                IsBackground = true
-            };
-            this.thread.Start();
         }
 
         public static UserConfigThreadWithDispatcher Instance
         {
             get { return instance; }
-        }
-
-        /// <summary>
-        /// Runs the action on the configuration thread and returns when it is done; an exception
-        /// of the action is thrown again here.
-        /// </summary>
-        public void Invoke(Action action)
-        {
-            if (action == null)
-            {
-                throw new ArgumentNullException("action");
-            }
-
-            if (Thread.CurrentThread == this.thread)
-            {
-                action();
-                return;
-            }
-
-            ExceptionDispatchInfo error = null;
-            using (var done = new ManualResetEventSlim())
-            {
-                this.queue.Add(() =>
-                {
-                    try
-                    {
-                        action();
-                    }
-                    catch (Exception e)
-                    {
-                        error = ExceptionDispatchInfo.Capture(e);
-                    }
-                    finally
-                    {
-                        done.Set();
-                    }
-                });
-                done.Wait();
-            }
-
-            if (error != null)
-            {
-                error.Throw();
-            }
-        }
-
-        private void Run()
-        {
-            foreach (var action in this.queue.GetConsumingEnumerable())
-            {
-                action();
-            }
         }
     }
 
