@@ -140,6 +140,7 @@ namespace Ellemex.MediaLibrary
             }
 
             playlistFile.Context.DeleteObject(playlistFile);
+            playlistFile.IsDeleted = true;
         }
     }
 }

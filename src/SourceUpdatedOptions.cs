@@ -9,7 +9,7 @@ namespace Ellemex.MediaLibrary
         None = 0,
 
         /// <summary>
-        /// The thumbnail is left for the thumbnail extraction task instead of being made at once.
+        /// The thumbnail is not made here: it stays as it was until the caller makes it (UpdateThumbnail).
         /// </summary>
         DeferThumbnailCreation = 1,
     }

@@ -96,7 +96,9 @@ namespace Ellemex.MediaLibrary
                 // A local drive name is a path root, with or without its separator: "C:", "/".
                 if (Path.IsPathRooted(driveName + Path.DirectorySeparatorChar))
                 {
-                    return FromDriveInfo(new DriveInfo(driveName + Path.DirectorySeparatorChar));
+                    // Mono gives the mount that holds a path that is not mounted itself: only the named drive counts.
+                    var driveInfo = new DriveInfo(driveName + Path.DirectorySeparatorChar);
+                    return string.Equals(driveInfo.Name.TrimEnd(Path.DirectorySeparatorChar), driveName.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase) ? FromDriveInfo(driveInfo) : null;
                 }
 
                 if (driveName.Length < 2)

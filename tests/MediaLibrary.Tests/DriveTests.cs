@@ -59,6 +59,29 @@ namespace Ellemex.MediaLibrary.Tests
         }
 
         [Fact]
+        public void UnmountedDeviceNameGivesNoDescriptorAndRenamesNoDrive()
+        {
+            var adapter = TestHost.Open(OfflineBrowsing);
+            adapter.Invoke(library => library.CreateFolderConfiguration(TestHost.NewFolder()));
+            var driveName = adapter.Invoke(library => library.Entities.Drive.Single().DriveName);
+            var reported = new List<string>();
+            var changed = new SemaphoreSlim(0);
+            adapter.DeviceChanged += (sender, e) =>
+            {
+                reported.Add(e.Drive.DriveName);
+                changed.Release();
+            };
+
+            Assert.Null(VolumeDescriptor.FromDriveName("/no/such/volume"));
+            adapter.Invoke(library => library.OnDeviceWatcherDeviceChanged("/no/such/volume", false));
+            adapter.Invoke(library => library.OnDeviceWatcherDeviceChanged(driveName, true));
+            Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(new[] { driveName }, reported);
+            Assert.Equal(driveName, adapter.Invoke(library => library.Entities.Drive.Single().DriveName));
+            adapter.Close();
+        }
+
+        [Fact]
         public void StoredVolumeDescriptorRoundTripsAndMatchesItsVolumeOnly()
         {
             var adapter = TestHost.Open();

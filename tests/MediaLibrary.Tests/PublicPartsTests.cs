@@ -67,9 +67,9 @@ namespace Ellemex.MediaLibrary.Tests
 
                 var removed = entries[1].PlaylistFile;
                 Assert.True(playlist.RemoveFiles(new[] { removed }));
+                Assert.False(playlist.RemoveFiles(new[] { removed }));
                 lib.Save();
                 Assert.Equal(new[] { removed }, reported);
-                Assert.False(playlist.RemoveFiles(new[] { removed }));
                 Assert.True(playlist.Reposition());
                 lib.Save();
 
