@@ -51,7 +51,7 @@ namespace Ellemex.MediaLibrary
                             }
                             finally
                             {
-                                System.Runtime.InteropServices.Marshal.ReleaseComObject(dataService);
+                                if (System.Runtime.InteropServices.Marshal.IsComObject(dataService)) System.Runtime.InteropServices.Marshal.ReleaseComObject(dataService);
                             }
                         }
                     }

@@ -164,7 +164,15 @@ namespace ImageProcessLib
         /// </summary>
         public static Bitmap Load(string path)
         {
-            using (var stream = new MemoryStream(File.ReadAllBytes(path)))
+            return Load(File.ReadAllBytes(path));
+        }
+
+        /// <summary>
+        /// Decodes an encoded image held in memory.
+        /// </summary>
+        public static Bitmap Load(byte[] encoded)
+        {
+            using (var stream = new MemoryStream(encoded))
             using (var decoded = Image.FromStream(stream))
             {
                 return new Bitmap(decoded);

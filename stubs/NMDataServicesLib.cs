@@ -1,13 +1,17 @@
 // Stands in for NMDataServicesLib, the COM media data services: a URI is opened as a data service object
-// that gives the media item's raw metadata values by identifier. The values are read with TagLibSharp.
-// There is no video or audio decoder here, so no object serves INMDSGetObjectThumbnail2: opening a URI
-// as that interface gives null.
+// that gives the media item's raw metadata values by identifier, or its thumbnail. The values are read
+// with TagLibSharp. A thumbnail is the picture itself, decoded with System.Drawing, or the cover picture
+// embedded in an audio file; there is no video decoder here, so a video gives no thumbnail.
 namespace NMDataServicesLib
 {
     using System;
     using System.Collections.Generic;
+    using System.Drawing;
     using System.Globalization;
+    using System.IO;
+    using System.Linq;
     using System.Runtime.InteropServices.ComTypes;
+    using ImageProcessLib;
 
     /// <summary>
     /// Thumbnail of a media object as an encoded image stream.
@@ -41,12 +45,17 @@ namespace NMDataServicesLib
                 throw new ArgumentNullException("uri");
             }
 
-            if (typeof(T) != typeof(INMDSGetObjectMetadata) || !uri.IsFile)
+            if (!uri.IsFile)
             {
                 return null;
             }
 
-            return new MediaObject(uri.LocalPath) as T;
+            if (typeof(T) == typeof(INMDSGetObjectThumbnail2))
+            {
+                return new ThumbnailObject(uri.LocalPath) as T;
+            }
+
+            return typeof(T) == typeof(INMDSGetObjectMetadata) ? new MediaObject(uri.LocalPath) as T : null;
         }
     }
 
@@ -56,16 +65,8 @@ namespace NMDataServicesLib
 
         public MediaObject(string path)
         {
-            TagLib.File file;
-            try
-            {
-                file = TagLib.File.Create(path);
-            }
-            catch (TagLib.UnsupportedFormatException)
-            {
-                return;
-            }
-            catch (TagLib.CorruptFileException)
+            TagLib.File file = Open(path);
+            if (file == null)
             {
                 return;
             }
@@ -117,6 +118,25 @@ namespace NMDataServicesLib
             }
         }
 
+        /// <summary>
+        /// The tagged file, or null where TagLibSharp does not know its format or cannot read it.
+        /// </summary>
+        public static TagLib.File Open(string path)
+        {
+            try
+            {
+                return TagLib.File.Create(path);
+            }
+            catch (TagLib.UnsupportedFormatException)
+            {
+                return null;
+            }
+            catch (TagLib.CorruptFileException)
+            {
+                return null;
+            }
+        }
+
         public object GetValue(string identifier)
         {
             object value;
@@ -129,6 +149,145 @@ namespace NMDataServicesLib
             {
                 this.values[identifier] = value;
             }
+        }
+    }
+
+    internal sealed class ThumbnailObject : INMDSGetObjectThumbnail2
+    {
+        private readonly string path;
+
+        public ThumbnailObject(string path)
+        {
+            this.path = path;
+        }
+
+        /// <summary>
+        /// The picture, or an audio file's front cover (else its first picture), fitted into size x size
+        /// as a JPEG; null for a video or an item with nothing to show.
+        /// </summary>
+        public IStream GetThumbnailStream(object options, int size, uint flags)
+        {
+            using (Bitmap image = this.Decode())
+            {
+                if (image == null)
+                {
+                    return null;
+                }
+
+                using (Bitmap thumbnail = ImageHelper.Scale(image, size, size))
+                using (Stream jpeg = ImageHelper.ToJpeg(thumbnail))
+                {
+                    return new MemoryIStream(((MemoryStream)jpeg).ToArray());
+                }
+            }
+        }
+
+        private Bitmap Decode()
+        {
+            TagLib.File file = MediaObject.Open(this.path);
+            if (file == null || file.Properties == null)
+            {
+                return null;
+            }
+
+            using (file)
+            {
+                TagLib.MediaTypes types = file.Properties.MediaTypes;
+                if ((types & TagLib.MediaTypes.Video) != 0)
+                {
+                    return null;
+                }
+
+                if ((types & TagLib.MediaTypes.Photo) != 0)
+                {
+                    return ImageHelper.Load(this.path);
+                }
+
+                TagLib.IPicture[] pictures = file.Tag.Pictures;
+                TagLib.IPicture cover = pictures.FirstOrDefault(picture => picture.Type == TagLib.PictureType.FrontCover) ?? pictures.FirstOrDefault();
+                return cover == null ? null : ImageHelper.Load(cover.Data.Data);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A read-only COM IStream over bytes in memory.
+    /// </summary>
+    internal sealed class MemoryIStream : IStream
+    {
+        private readonly byte[] data;
+        private long position;
+
+        public MemoryIStream(byte[] data)
+        {
+            this.data = data;
+        }
+
+        public void Read(byte[] pv, int cb, IntPtr pcbRead)
+        {
+            int count = (int)Math.Max(0, Math.Min(cb, this.data.Length - this.position));
+            Array.Copy(this.data, this.position, pv, 0, count);
+            this.position += count;
+            if (pcbRead != IntPtr.Zero)
+            {
+                System.Runtime.InteropServices.Marshal.WriteInt32(pcbRead, count);
+            }
+        }
+
+        public void Seek(long dlibMove, int dwOrigin, IntPtr plibNewPosition)
+        {
+            // dwOrigin is STREAM_SEEK_SET, _CUR or _END.
+            long origin = dwOrigin == 0 ? 0 : dwOrigin == 1 ? this.position : this.data.Length;
+            this.position = origin + dlibMove;
+            if (plibNewPosition != IntPtr.Zero)
+            {
+                System.Runtime.InteropServices.Marshal.WriteInt64(plibNewPosition, this.position);
+            }
+        }
+
+        public void Stat(out STATSTG pstatstg, int grfStatFlag)
+        {
+            pstatstg = new STATSTG { type = 2, cbSize = this.data.Length };
+        }
+
+        public void Clone(out IStream ppstm)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void Commit(int grfCommitFlags)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void CopyTo(IStream pstm, long cb, IntPtr pcbRead, IntPtr pcbWritten)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void LockRegion(long libOffset, long cb, int dwLockType)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void Revert()
+        {
+            throw new NotSupportedException();
+        }
+
+        public void SetSize(long libNewSize)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void UnlockRegion(long libOffset, long cb, int dwLockType)
+        {
+            throw new NotSupportedException();
+        }
+
+        public void Write(byte[] pv, int cb, IntPtr pcbWritten)
+        {
+            throw new NotSupportedException();
         }
     }
 }

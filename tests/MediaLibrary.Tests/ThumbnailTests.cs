@@ -12,19 +12,45 @@ namespace Ellemex.MediaLibrary.Tests
     public class ThumbnailTests
     {
         [Fact]
-        public void ScannedImagesGetBothThumbnailsAndUndecodableKindGetsNone()
+        public void ScannedImagesAndMusicWithCoverGetBothThumbnailsAndMusicWithoutCoverGetsNone()
         {
             var adapter = TestHost.Open();
             var folder = TestHost.NewFolder();
             TestHost.MakeImage(Path.Combine(folder, "wide.jpg"), 2400, 1800);
-            TestHost.MakeImage(Path.Combine(folder, "tall.png"), 1800, 2400);
-            System.IO.File.WriteAllBytes(Path.Combine(folder, "song.mp3"), new byte[30000]);
+            var cover = TestHost.MakeImage(Path.Combine(folder, "tall.png"), 1800, 2400);
+            WriteMp3(Path.Combine(folder, "song.mp3"), null);
+            WriteMp3(Path.Combine(folder, "covered.mp3"), cover);
 
-            var files = Scan(adapter, folder, 3).ToDictionary(file => file.FileName, file => Describe(adapter, file));
+            var files = Scan(adapter, folder, 4).ToDictionary(file => file.FileName, file => Describe(adapter, file));
             Assert.Equal(ThumbnailState.NoThumbnail, files["song"].Item1);
             AssertThumbnails(files["wide"], new Size(320, 240), new Size(160, 120));
             AssertThumbnails(files["tall"], new Size(240, 320), new Size(120, 160));
+            Assert.Equal(ThumbnailState.HasThumbnail, files["covered"].Item1);
+            Assert.True(System.IO.File.Exists(files["covered"].Item2) && System.IO.File.Exists(files["covered"].Item3));
+            using (var image = Image.FromFile(files["covered"].Item2))
+            {
+                Assert.Equal(new Size(240, 320), image.Size);
+            }
+
             adapter.Close();
+        }
+
+        [Fact]
+        public void VolatileThumbnailIsTurnedByRotationAndNoneForNoPicture()
+        {
+            var folder = TestHost.NewFolder();
+            var picture = new Uri(TestHost.MakeImage(Path.Combine(folder, "wide.jpg"), 400, 300));
+            var notes = Path.Combine(folder, "notes.txt");
+            System.IO.File.WriteAllText(notes, "no picture");
+
+            using (var upright = Image.FromStream(new MemoryStream(ThumbnailExtractor.CreateVolatileThumbnail(picture, 0))))
+            using (var turned = Image.FromStream(new MemoryStream(ThumbnailExtractor.CreateVolatileThumbnail(picture, 90))))
+            {
+                Assert.Equal(System.Drawing.Imaging.ImageFormat.Jpeg, turned.RawFormat);
+                Assert.Equal(new Size(upright.Height, upright.Width), turned.Size);
+            }
+
+            Assert.Null(ThumbnailExtractor.CreateVolatileThumbnail(new Uri(notes), 0));
         }
 
         [Fact]
@@ -89,6 +115,30 @@ namespace Ellemex.MediaLibrary.Tests
             }
 
             throw new TimeoutException("The scan did not end.");
+        }
+
+        /// <summary>
+        /// Twenty silent MPEG-1 layer III frames (128 kbit/s, 44.1 kHz), with the picture file as front cover.
+        /// </summary>
+        private static void WriteMp3(string path, string coverPath)
+        {
+            var frames = new byte[20 * 417];
+            for (int i = 0; i < frames.Length; i += 417)
+            {
+                frames[i] = 0xFF;
+                frames[i + 1] = 0xFB;
+                frames[i + 2] = 0x90;
+            }
+
+            System.IO.File.WriteAllBytes(path, frames);
+            if (coverPath != null)
+            {
+                using (var tagged = TagLib.File.Create(path))
+                {
+                    tagged.Tag.Pictures = new TagLib.IPicture[] { new TagLib.Picture(coverPath) { Type = TagLib.PictureType.FrontCover } };
+                    tagged.Save();
+                }
+            }
         }
 
         private static Tuple<ThumbnailState, string, string> Describe(TestAdapter adapter, File file)
