@@ -79,8 +79,8 @@ namespace Ellemex.MediaLibrary.FolderManagement
                                select element.Value);
             }
 
-            // Unknown folders come back empty.
-            foreach (var path in paths.Where(path => Path.IsPathRooted(path)))
+            // Unknown folders come back empty; folders that do not exist are left out.
+            foreach (var path in paths.Where(path => Path.IsPathRooted(path) && Directory.Exists(path)))
             {
                 collection.TryAdd(path);
             }

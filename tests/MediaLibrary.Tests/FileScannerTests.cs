@@ -212,6 +212,56 @@ namespace Ellemex.MediaLibrary.Tests
             Close(scanner, adapter);
         }
 
+        [Fact]
+        public void LibraryDescriptionGetsItsFolderIndexedAndScannedButNotAnAbsentFolder()
+        {
+            // The user's application data and media folders are moved into a test folder for the run.
+            var home = TestHost.NewFolder();
+            var variables = new[] { "XDG_CONFIG_HOME", "XDG_PICTURES_DIR", "XDG_MUSIC_DIR", "XDG_VIDEOS_DIR" };
+            var saved = variables.ToDictionary(name => name, Environment.GetEnvironmentVariable);
+            try
+            {
+                foreach (var name in variables)
+                {
+                    Environment.SetEnvironmentVariable(name, Path.Combine(home, name == "XDG_CONFIG_HOME" ? "config" : name));
+                }
+
+                var libraries = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Libraries");
+                Assert.StartsWith(home, libraries);
+                Directory.CreateDirectory(libraries);
+
+                var pictures = TestHost.NewFolder();
+                TestHost.MakeImage(Path.Combine(pictures, "a.jpg"), 40, 30);
+                TestHost.MakeImage(Path.Combine(pictures, "b.png"), 40, 30);
+                var adapter = TestHost.Open();
+                var indexed = new List<int>();
+                adapter.IndexedFoldersChanged += (sender, e) => indexed.Add(((IndexedFolderCollection)sender).Count());
+                var watching = new ManualResetEventSlim();
+                var scanner = adapter.Invoke(lib =>
+                {
+                    lib.FileScannerSettings = new FileScannerSettings(false, true);
+                    lib.Dispatcher.BeginInvoke(DispatcherPriority.SystemIdle, new Action(watching.Set));
+                    return new FileScanner(lib);
+                });
+                Assert.True(watching.Wait(TimeSpan.FromSeconds(10)));
+
+                const string Description = "<libraryDescription xmlns='http://schemas.microsoft.com/windows/2009/library'><searchConnectorDescriptionList><searchConnectorDescription><simpleLocation><url>{0}</url></simpleLocation></searchConnectorDescription></searchConnectorDescriptionList></libraryDescription>";
+                System.IO.File.WriteAllText(Path.Combine(libraries, "Gone.library-ms"), string.Format(Description, Path.Combine(home, "gone")));
+                System.IO.File.WriteAllText(Path.Combine(libraries, "Pictures.library-ms"), string.Format(Description, pictures));
+                WaitFor(() => Names(adapter).SequenceEqual(new[] { "a", "b" }));
+                Assert.Equal(new[] { 1 }, adapter.Invoke(lib => indexed.ToArray()));
+                Assert.Equal(new[] { MediaLibrary.GetFolderNamePart(pictures) }, adapter.Invoke(lib => lib.Entities.FolderConfiguration.Select(f => f.FolderName).ToList()));
+                Close(scanner, adapter);
+            }
+            finally
+            {
+                foreach (var name in variables)
+                {
+                    Environment.SetEnvironmentVariable(name, saved[name]);
+                }
+            }
+        }
+
         [DllImport("libc", SetLastError = true)]
         private static extern int rename(string oldPath, string newPath);
 
