@@ -34,7 +34,7 @@ namespace Ellemex.MediaLibrary.Tests
         }
 
         [Fact]
-        public void DriveReportedOfflineThenOnlineIsMarkedSoAndReportedBothTimes()
+        public void DriveReportedOfflineThenOnlineIsMarkedSoAndReportedBothTimesAndAnUnmountedNameChangesNothing()
         {
             var adapter = TestHost.Open(OfflineBrowsing);
             adapter.Invoke(library => library.CreateFolderConfiguration(TestHost.NewFolder()));
@@ -47,6 +47,9 @@ namespace Ellemex.MediaLibrary.Tests
                 changed.Release();
             };
 
+            // A name that is not mounted gives no volume, so no drive is renamed to it or reported.
+            Assert.Null(VolumeDescriptor.FromDriveName("/no/such/volume"));
+            adapter.Invoke(library => library.OnDeviceWatcherDeviceChanged("/no/such/volume", false));
             adapter.Invoke(library => library.OnDeviceWatcherDeviceChanged(driveName, true));
             Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
             Assert.Null(adapter.Invoke(library => library.FindConnectedDrive(driveName)));
@@ -55,29 +58,6 @@ namespace Ellemex.MediaLibrary.Tests
             Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
             Assert.NotNull(adapter.Invoke(library => library.FindConnectedDrive(driveName)));
             Assert.Equal(new[] { false, true }, reported);
-            adapter.Close();
-        }
-
-        [Fact]
-        public void UnmountedDeviceNameGivesNoDescriptorAndRenamesNoDrive()
-        {
-            var adapter = TestHost.Open(OfflineBrowsing);
-            adapter.Invoke(library => library.CreateFolderConfiguration(TestHost.NewFolder()));
-            var driveName = adapter.Invoke(library => library.Entities.Drive.Single().DriveName);
-            var reported = new List<string>();
-            var changed = new SemaphoreSlim(0);
-            adapter.DeviceChanged += (sender, e) =>
-            {
-                reported.Add(e.Drive.DriveName);
-                changed.Release();
-            };
-
-            Assert.Null(VolumeDescriptor.FromDriveName("/no/such/volume"));
-            adapter.Invoke(library => library.OnDeviceWatcherDeviceChanged("/no/such/volume", false));
-            adapter.Invoke(library => library.OnDeviceWatcherDeviceChanged(driveName, true));
-            Assert.True(changed.Wait(TimeSpan.FromSeconds(10)));
-            Assert.Equal(new[] { driveName }, reported);
-            Assert.Equal(driveName, adapter.Invoke(library => library.Entities.Drive.Single().DriveName));
             adapter.Close();
         }
 
