@@ -84,15 +84,18 @@ namespace Ellemex.MediaLibrary
 
         private static RecoveryInfo GetRecoveryInfo(string uniqueName)
         {
-            RecoveryInfo recoveryInfo;
-            if (recoveryFiles.TryGetValue(uniqueName, out recoveryInfo))
+            lock (recoveryFiles)
             {
+                RecoveryInfo recoveryInfo;
+                if (recoveryFiles.TryGetValue(uniqueName, out recoveryInfo))
+                {
+                    return recoveryInfo;
+                }
+
+                recoveryInfo = new RecoveryInfo(uniqueName);
+                recoveryFiles.Add(uniqueName, recoveryInfo);
                 return recoveryInfo;
             }
-
-            recoveryInfo = new RecoveryInfo(uniqueName);
-            recoveryFiles.Add(uniqueName, recoveryInfo);
-            return recoveryInfo;
         }
 
         public void Dispose()

@@ -783,15 +783,21 @@ namespace Ellemex.MediaLibrary
             }
             Trace.Assert(IsSourceUpdating, "You must call SourceUpdating before calling SourceUpdated!");
 
-            UpdateMetadata();
-
-            if ((options & SourceUpdatedOptions.DeferThumbnailCreation) == 0)
+            try
             {
-                ThumbnailState = UpdateThumbnail();
-            }
+                UpdateMetadata();
 
-            mediaLibrary.Save();
-            Interlocked.Decrement(ref sourceUpdatingCounter);
+                if ((options & SourceUpdatedOptions.DeferThumbnailCreation) == 0)
+                {
+                    ThumbnailState = UpdateThumbnail();
+                }
+
+                mediaLibrary.Save();
+            }
+            finally
+            {
+                Interlocked.Decrement(ref sourceUpdatingCounter);
+            }
         }
 
         public ThumbnailState UpdateThumbnail(Uri uri)
@@ -873,7 +879,7 @@ namespace Ellemex.MediaLibrary
         /// <param name="value">IsHidden Value</param>
         private void OnIsHiddenChanging(bool? value)
         {
-            bool hasHiddenStateChanged = value.Value != _IsHidden.Value;
+            bool hasHiddenStateChanged = value != _IsHidden;
 
             // if the IsHidden has changed, publish an event
             if(hasHiddenStateChanged)

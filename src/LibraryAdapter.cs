@@ -97,6 +97,13 @@ namespace Ellemex.MediaLibrary
                 ForegroundThreadWithDispatcher dispatcherThread = this.thread;
                 if (this.mediaLibrary == null && dispatcherThread != null)
                 {
+                    // The first load runs on the database thread, so no caller holds the lock
+                    // while waiting for a database thread that waits for the lock.
+                    if (!dispatcherThread.CheckAccess())
+                    {
+                        return dispatcherThread.Invoke(new Func<MediaLibrary>(() => this.MediaLibrary));
+                    }
+
                     // Double-checked lock so that only one caller creates the library and attaches
                     // the handlers.
                     lock (this.syncMediaLibrary)
@@ -140,8 +147,8 @@ namespace Ellemex.MediaLibrary
                                 dispatcherThread = Interlocked.Exchange(ref this.thread, null);
                                 if (dispatcherThread != null)
                                 {
-                                    // Disposed later on the caller's dispatcher, not inside the
-                                    // lock.
+                                    // Disposed later on the database thread's own dispatcher,
+                                    // not inside the lock.
                                     Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
                                     {
                                         dispatcherThread.Dispose();
@@ -274,6 +281,15 @@ namespace Ellemex.MediaLibrary
                 activeAdapters.Remove(this.thread.Thread);
                 this.thread.Dispose();
                 this.thread = null;
+            }
+            else
+            {
+                // The thread ended or the load failed and cleared the field: the entry is found
+                // by its adapter.
+                foreach (var entry in activeAdapters.Where(entry => entry.Value == this).ToArray())
+                {
+                    activeAdapters.Remove(entry.Key);
+                }
             }
         }
 
@@ -543,10 +559,12 @@ namespace Ellemex.MediaLibrary
 
             if (this.thread != null)
             {
+                activeAdapters.Remove(this.thread.Thread);
                 this.thread.Dispose();
                 // Replaces the thread so that a later test can load a new library on a fresh
                 // thread.
                 this.thread = new ForegroundThreadWithDispatcher("MediaLibraryAdapter.DatabaseDispatcherThread", ApartmentState.MTA);
+                activeAdapters[this.thread.Thread] = this;
             }
         }
 

@@ -62,7 +62,7 @@ namespace Ellemex.MediaLibrary
         private const string ConnectionStringTemplate = "metadata=res://*/MediaLibrary.csdl|res://*/MediaLibrary.ssdl|res://*/MediaLibrary.msl;" +
             "provider=System.Data.SQLite;provider connection string='data source=\"{0}\";cache size=16000'";
 
-        private const string VersionStringPattern = @"^( (?<Major>\d+)\.(?<Minor>\d+)\.(?<Build>\d+)\.(?<Revision>\d+)" +
+        private const string VersionStringPattern = @"^((?<Major>\d+)\.(?<Minor>\d+)\.(?<Build>\d+)\.(?<Revision>\d+)" +
             @"|(?<Major>\d+)\.(?<Minor>\d+)\.(?<Build>\d+)|(?<Major>\d+)\.(?<Minor>\d+))$";
 
         /// <summary>
@@ -340,27 +340,33 @@ namespace Ellemex.MediaLibrary
             {
                 var thread = Thread.CurrentThread;
 
-                // Throws on any thread whose context was never registered through the constructor.
-                if (!contextDictionary.ContainsKey(thread))
+                lock (contextDictionary)
                 {
-                    throw new InvalidOperationException("Calling library from invalid thread!");
-                }
+                    // Throws on any thread whose context was never registered through the constructor.
+                    if (!contextDictionary.ContainsKey(thread))
+                    {
+                        throw new InvalidOperationException("Calling library from invalid thread!");
+                    }
 
-                return contextDictionary[thread];
+                    return contextDictionary[thread];
+                }
             }
 
             private set
             {
                 var thread = Thread.CurrentThread;
 
-                // A thread may register a context only once. Entries are never removed here, so
-                // this also holds after Dispose.
-                if (contextDictionary.ContainsKey(thread))
+                lock (contextDictionary)
                 {
-                    throw new InvalidOperationException("Creating library from invalid thread!");
-                }
+                    // A thread may register a context only once. Entries are never removed here, so
+                    // this also holds after Dispose.
+                    if (contextDictionary.ContainsKey(thread))
+                    {
+                        throw new InvalidOperationException("Creating library from invalid thread!");
+                    }
 
-                contextDictionary[thread] = value;
+                    contextDictionary[thread] = value;
+                }
             }
         }
 
@@ -1023,11 +1029,12 @@ namespace Ellemex.MediaLibrary
         {
             if (disconnectedDrives.Any())
             {
-                // The countdown starts at the number of disconnected drives. Each present drive
+                // The countdown starts at the number of present drives. Each present drive
                 // that finishes decrements it.
-                this.countDownDriveUpdate = disconnectedDrives.Count;
+                DriveInfo[] presentDrives = DriveInfo.GetDrives();
+                this.countDownDriveUpdate = presentDrives.Length;
 
-                foreach (DriveInfo d in DriveInfo.GetDrives())
+                foreach (DriveInfo d in presentDrives)
                 {
                     this.BeginUpdateOfflineDrive(allDrives, connectedDrives, d);
                 }
@@ -1098,7 +1105,15 @@ namespace Ellemex.MediaLibrary
                                     this.FireDriveStateUpdated();
                                 }
                             }));
+                        return;
                     }
+                }
+
+                // A drive without a readable descriptor or a disconnected library drive to match
+                // only counts down.
+                if (Interlocked.Decrement(ref this.countDownDriveUpdate) == 0)
+                {
+                    this.FireDriveStateUpdated();
                 }
             });
         }

@@ -144,7 +144,7 @@ namespace Ellemex.MediaLibrary
 
 			set
 			{
-				if(deserializedValue != value)
+				if(Value != value)
 				{
 					SerializeToStorage(value);
 					deserializedValue = value;

@@ -59,9 +59,14 @@ namespace Ellemex.MediaLibrary
                     return args[1].ToString().IndexOf(args[0].ToString(), comparison) + 1;
                 case 3:
                     // The third argument is a zero-based start index passed straight to IndexOf,
-                    // while the result stays 1-based.
+                    // while the result stays 1-based. A start outside the text finds nothing.
+                    int startIndex = Convert.ToInt32(args[2], CultureInfo.InvariantCulture);
+                    if (startIndex < 0 || startIndex > args[1].ToString().Length)
+                    {
+                        return 0;
+                    }
                     return
-                        args[1].ToString().IndexOf(args[0].ToString(), Convert.ToInt32(args[2], CultureInfo.InvariantCulture), comparison) +
+                        args[1].ToString().IndexOf(args[0].ToString(), startIndex, comparison) +
                         1;
                 default:
                     throw new ArgumentException("Invalid number of arguments");

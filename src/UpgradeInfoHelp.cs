@@ -395,11 +395,12 @@ namespace Ellemex.MediaLibrary
                     });
             }
 
-            // isFaceNeededUpgrade is static, so once any library gets a MimeType task, every later
-            // call on this helper also writes the face flag, including calls for other libraries
-            // and calls with empty content.
+            // isFaceNeededUpgrade is static, so once any library gets a MimeType task, the next
+            // call on this helper writes the face flag once, whichever library and content it has.
             if (isFaceNeededUpgrade)
             {
+                isFaceNeededUpgrade = false;
+
                 // change the configuration to let face engine process all items again
                 library.Invoke(
                    (MediaLibrary mediaLibrary) =>

@@ -386,10 +386,10 @@ namespace Ellemex.MediaLibrary
             }
 
             bool moved = false;
-            // Entries are renumbered from 1 in query order, and entries that are dead or deleted
+            // Entries are renumbered from 1 in position order, and entries that are dead or deleted
             // are skipped. Only the Position values are changed, and saving them is left to the
             // caller.
-            var playlistFileQuery = playlist.MediaLibrary.Entities.PlaylistFile.Where(playlistFile => playlistFile.FKPlaylist == playlist.PKPlaylist);
+            var playlistFileQuery = playlist.MediaLibrary.Entities.PlaylistFile.Where(playlistFile => playlistFile.FKPlaylist == playlist.PKPlaylist).OrderBy(playlistFile => playlistFile.Position);
             int playlistPosition = 1;
 
             foreach (var file in playlistFileQuery)
@@ -662,8 +662,8 @@ namespace Ellemex.MediaLibrary
         }
 
         /// <summary>
-        /// Only the first call releases the services. Later calls, including the one from
-        /// HandleSmmInitException, leave the fields as they are.
+        /// Only the first call releases the services. Later calls leave the fields as they are;
+        /// HandleSmmInitException releases them itself, so a recovery leaves this call in force.
         /// </summary>
         public static void Shutdown()
         {
@@ -755,7 +755,7 @@ namespace Ellemex.MediaLibrary
             {
                 // The order matters: services are released before their storage is moved away, and
                 // they are composed again only after the backup succeeds.
-                SmmComponents.Shutdown();
+                SmmComponents.Release();
                 SmmComponents.StartBackupTransaction(dbException);
                 SmmComponents.initialize();
             }

@@ -1,8 +1,11 @@
 namespace Ellemex.MediaLibrary.Tests
 {
+    using System;
     using System.Data.SQLite;
     using System.IO;
     using System.Linq;
+    using System.Threading;
+    using System.Threading.Tasks;
     using Xunit;
 
     public class DatabaseTests
@@ -19,7 +22,15 @@ namespace Ellemex.MediaLibrary.Tests
             Assert.Equal(1L, Scalar(path, "PRAGMA user_version;"));
             Assert.Equal("1.0", Scalar(path, "SELECT [Value] FROM [Configuration] WHERE [Key] = 'Database.Version.Version';"));
 
-            adapter = TestHost.Reopen(adapter);
+            // A job on the database thread loads the library while another thread is loading it.
+            adapter = new TestAdapter(adapter.Prefix, TestHost.DefaultFeatures);
+            var gate = new ManualResetEventSlim();
+            var job = Task.Run(() => adapter.Invoke(() => { gate.Wait(); Assert.NotNull(adapter.Library); }));
+            Thread.Sleep(200);
+            var load = Task.Run(() => adapter.Library);
+            Thread.Sleep(200);
+            gate.Set();
+            Assert.True(Task.WaitAll(new Task[] { job, load }, TimeSpan.FromSeconds(30)));
             Assert.Equal(1, adapter.Invoke(library => library.Entities.FolderConfiguration.Count()));
             adapter.Close();
 

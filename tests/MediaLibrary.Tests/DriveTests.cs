@@ -2,6 +2,7 @@ namespace Ellemex.MediaLibrary.Tests
 {
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using System.Threading;
     using Xunit;
@@ -22,15 +23,39 @@ namespace Ellemex.MediaLibrary.Tests
             adapter.Close();
 
             adapter = TestHost.Reopen(adapter, OfflineBrowsing);
+            Assert.True(DriveStateIsUpdated(adapter));
+            Assert.True(adapter.Invoke(library => library.Entities.Drive.Single().IsConnected));
+            adapter.Close();
+
+            // Only absent drives, more of them than present ones: the state is reported once each
+            // present drive is checked, though none of them matches.
+            adapter = TestHost.Open();
+            adapter.Invoke(library =>
+            {
+                foreach (var i in Enumerable.Range(0, DriveInfo.GetDrives().Length + 1))
+                {
+                    var absent = Drive.CreateDrive(0, "/absent" + i, false, false);
+                    absent.VolumeId = "<none/>";
+                    library.Entities.AddToDrive(absent);
+                }
+
+                library.Save();
+            });
+            adapter.Close();
+            adapter = TestHost.Reopen(adapter, OfflineBrowsing);
+            Assert.True(DriveStateIsUpdated(adapter));
+            adapter.Close();
+        }
+
+        private static bool DriveStateIsUpdated(TestAdapter adapter)
+        {
             var deadline = DateTime.Now.AddSeconds(20);
             while (!adapter.Invoke(library => library.IsDriveStateUpdated) && DateTime.Now < deadline)
             {
                 Thread.Sleep(50);
             }
 
-            Assert.True(adapter.Invoke(library => library.IsDriveStateUpdated));
-            Assert.True(adapter.Invoke(library => library.Entities.Drive.Single().IsConnected));
-            adapter.Close();
+            return adapter.Invoke(library => library.IsDriveStateUpdated);
         }
 
         [Fact]

@@ -92,6 +92,10 @@ namespace Ellemex.MediaLibrary.Tests
                 library.Save();
                 Assert.Same(file, changes.Last().Added.Single());
 
+                file.IsHidden = null;
+                file.IsHidden = true;
+                library.Save();
+
                 library.AddFileChangedEventSink(file.PKFile, listener);
                 file.FileName = "b";
                 library.Save();

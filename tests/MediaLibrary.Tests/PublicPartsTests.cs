@@ -35,6 +35,7 @@ namespace Ellemex.MediaLibrary.Tests
             UpgradeInfoHelp.OnContentUpgraded(adapter, UpgradeContent.Album);
             var restarted = new UpgradeInfoHelp();
             restarted.LibraryUpgrade(adapter, null, null);
+            Assert.Equal(1, adapter.Invoke(lib => lib.Entities.Configuration.Count(row => row.Key == UpgradeInfoHelp.FaceUpgradeConfig)));
             Assert.Equal(contents.Where(content => content != UpgradeContent.Album).OrderBy(content => content), restarted.GetUpgradeContent(adapter).OrderBy(content => content));
             restarted.OnLibraryUpgraded(adapter);
             Assert.True(restarted.IsLibraryUpgraded(adapter));
@@ -55,7 +56,7 @@ namespace Ellemex.MediaLibrary.Tests
                 var playlist = new Playlist();
                 lib.Entities.AddToPlaylist(playlist);
                 lib.Save();
-                var entries = files.Select((file, i) => new PlaylistFileEntry { PlaylistFile = new PlaylistFile { FKPlaylist = playlist.PKPlaylist, Position = 10 * i }, File = file, Folder = file.Folder }).ToList();
+                var entries = files.Select((file, i) => new PlaylistFileEntry { PlaylistFile = new PlaylistFile { FKPlaylist = playlist.PKPlaylist, Position = 30 - 10 * i }, File = file, Folder = file.Folder }).ToList();
                 entries.ForEach(entry => lib.Entities.AddToPlaylistFile(entry.PlaylistFile));
                 lib.Save();
                 Assert.Equal(files.Select(file => file.PKFile), entries.Select(entry => entry.PlaylistFile.FKFile));
@@ -64,6 +65,7 @@ namespace Ellemex.MediaLibrary.Tests
                 lib.Save();
                 Assert.False(playlist.Reposition());
                 Assert.Equal(new[] { 1, 2, 3 }, lib.Entities.PlaylistFile.OrderBy(entry => entry.Position).Select(entry => entry.Position));
+                Assert.Equal(files.Select(file => file.PKFile).Reverse(), lib.Entities.PlaylistFile.OrderBy(entry => entry.Position).Select(entry => entry.FKFile));
 
                 var removed = entries[1].PlaylistFile;
                 Assert.True(playlist.RemoveFiles(new[] { removed }));

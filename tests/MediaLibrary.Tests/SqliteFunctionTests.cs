@@ -26,6 +26,8 @@ namespace Ellemex.MediaLibrary.Tests
                 Assert.Equal(3L, Scalar(connection, "SELECT CHARINDEX('c', 'abcabc')"));
                 Assert.Equal(6L, Scalar(connection, "SELECT CHARINDEX('c', 'abcabc', 4)"));
                 Assert.Equal(0L, Scalar(connection, "SELECT CHARINDEX('x', 'abcabc')"));
+                Assert.Equal(0L, Scalar(connection, "SELECT CHARINDEX('c', 'abcabc', 7)"));
+                Assert.Equal(0L, Scalar(connection, "SELECT CHARINDEX('c', 'abcabc', -1)"));
                 Assert.Equal(1L, Scalar(connection, "SELECT 'Ärger' = 'äRGER' COLLATE NOCASE"));
             }
         }
