@@ -276,9 +276,10 @@ namespace Ellemex.MediaLibrary
         {
             lock ( scheduledTasks )
             {
-                // The current task is asked to stop rather than stopped. It is kept with the
-                // queued tasks in unfinishedTasks so UpdateFolderScanning can queue them again.
-                if ( currentTask != null )
+                // The current task is asked to stop rather than stopped. Unless it has finished, it
+                // is kept with the queued tasks in unfinishedTasks so UpdateFolderScanning can
+                // queue them again.
+                if ( currentTask != null && currentTask.State != TaskState.Finished )
                 {
                     unfinishedTasks.Add(currentTask);
                     currentTask.StopScanningRequested = true;
@@ -747,7 +748,9 @@ namespace Ellemex.MediaLibrary
 
                 // The worker thread takes tasks from the front, so the task passed here runs after
                 // earlier immediate tasks but before all background work.
-                scheduledTasks = newTasks;
+                // The list is refilled in place, so every lock keeps guarding the same object.
+                scheduledTasks.Clear();
+                scheduledTasks.AddRange(newTasks);
 
                 processEvent.Set();
             }

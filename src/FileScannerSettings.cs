@@ -141,10 +141,9 @@ namespace Ellemex.MediaLibrary
                 case MediaKind.Presentation:
                 case MediaKind.ImageDocument:
                     return false;
-                // Any other kind counts as too small whenever skipping is on, so it is left out
-                // regardless of size.
+                // Any other kind is never too small, as in the query that removes small files.
                 default:
-                    return true;
+                    return false;
             }
         }
 

@@ -18,7 +18,8 @@ namespace Ellemex.MediaLibrary
 			{
 				{ new{x = WatcherChangeTypes.Created, y = WatcherChangeTypes.Changed}, (self, x) => {} },
 				{ new{x = WatcherChangeTypes.Changed, y = WatcherChangeTypes.Changed}, (self, x) => {} },
-				{ new{x = WatcherChangeTypes.Created, y = WatcherChangeTypes.Deleted}, (self, x) => self.EventArgs = x },
+				{ new{x = WatcherChangeTypes.Created, y = WatcherChangeTypes.Deleted}, (self, x) => self.EventArgs = new FileSystemEventArgs(WatcherChangeTypes.Created | WatcherChangeTypes.Deleted
+                    , Path.GetDirectoryName(x.FullPath), Path.GetFileName(x.FullPath)) },
 				{ new{x = WatcherChangeTypes.Changed, y = WatcherChangeTypes.Deleted}, (self, x) => self.EventArgs = x },
 				{ new{x = WatcherChangeTypes.Created, y = WatcherChangeTypes.Renamed}, (self, x) => self.EventArgs = new FileSystemEventArgs(WatcherChangeTypes.Created
                     , Path.GetDirectoryName(x.FullPath), Path.GetFileName(x.FullPath)) },

@@ -424,7 +424,7 @@ namespace Ellemex.MediaLibrary
                                 MediaLibrary.GetExtensionPart(fileInfo.FullName), // extension
                                 fileInfo.Length, // size
                                 fileInfo.LastWriteTimeUtc, // modification time
-                                fileInfo.CreationTime, // creationtime
+                                fileInfo.CreationTimeUtc, // creationtime
                                 metadataProvider.MediaKind.ToString(), // media kind
                                 localizedFolderName, // localized folder name
                                 MediaLibrary.GenerateGuid(), // file guid

@@ -206,11 +206,15 @@ namespace Ellemex.MediaLibrary
             lock (allEvents)
             {
                 // The list is swapped for a new one so this tick raises the old one outside the
-                // lock.
+                // lock. An empty list stays shared, so this tick walks an empty copy of it.
                 sequenceDependentEvents = this.sequenceDependentEvents;
                 if (sequenceDependentEvents.Count > 0)
                 {
                     this.sequenceDependentEvents = new List<FileUpdateEventArgs>();
+                }
+                else
+                {
+                    sequenceDependentEvents = new List<FileUpdateEventArgs>();
                 }
                 foreach (var evt in allEvents)
                 {

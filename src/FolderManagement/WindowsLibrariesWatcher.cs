@@ -44,6 +44,7 @@ namespace Ellemex.MediaLibrary.FolderManagement
             };
 
             libraryDefinitionWatcher.Changed += new FileSystemEventHandler(libraryDefinitionWatcher_Changed);
+            libraryDefinitionWatcher.Created += new FileSystemEventHandler(libraryDefinitionWatcher_Changed);
             libraryDefinitionWatcher.Deleted += new FileSystemEventHandler(libraryDefinitionWatcher_Changed);
             libraryDefinitionWatcher.Renamed += new RenamedEventHandler(libraryDefinitionWatcher_Changed);
             libraryDefinitionWatcher.EnableRaisingEvents = true;

@@ -99,6 +99,7 @@ namespace Ellemex.MediaLibrary.Tests
             var scanner = Start(adapter, true, folder);
             Scan(scanner, s => s.StartFolderScanning(TimeSpan.Zero));
             Assert.Equal(new[] { "big" }, Names(adapter));
+            Assert.False(new FileScannerSettings(true, false).IsTooSmall(FileScannerSettings.ImageSizeThreshold, MediaKind.Document));
 
             // Small files let in again: the folders are scanned anew.
             adapter.Invoke(lib => lib.FileScannerSettings = new FileScannerSettings(false, false));
@@ -191,6 +192,17 @@ namespace Ellemex.MediaLibrary.Tests
             Assert.Empty(Names(adapter));
             scanner.UpdateFolderScanning(new IndexedFolder[0], new IndexedFolder[0]);
             WaitFor(() => Names(adapter).SequenceEqual(new[] { "a" }));
+
+            // Aborted when all is done, nothing is taken up again: the clean-up that ran last keeps
+            // a thumbnail made after it.
+            WaitFor(() => scanner.ProcessingState == ProcessingState.Finished);
+            scanner.AbortFolderScanning();
+            var orphan = adapter.Invoke(lib => MediaLibrary.BuildUniqueFilePath(lib.ThumbnailFolder, MediaLibrary.GenerateGuid(), "small"));
+            Directory.CreateDirectory(Path.GetDirectoryName(orphan));
+            System.IO.File.WriteAllText(orphan, "thumbnail");
+            scanner.UpdateFolderScanning(new IndexedFolder[0], new IndexedFolder[0]);
+            Thread.Sleep(2000);
+            Assert.True(System.IO.File.Exists(orphan));
             Close(scanner, adapter);
         }
 
