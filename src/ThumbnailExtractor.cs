@@ -85,10 +85,11 @@ namespace Ellemex.MediaLibrary
             using (Profiler.CreateSample("ThumbnailExtractor.CreateThumbnailWithSmm"))
 #endif
             {
+                Stream content = null;
                 try
                 {
                     var thumbQuery = new ThumbnailQuery(sourceId, fileModificationTime, size, GmdsUpdate.None, extractionMode);
-                    var content = SmmComponents.GlobalStreamThumbnailProvider.GetThumbnailStream(thumbQuery);
+                    content = SmmComponents.GlobalStreamThumbnailProvider.GetThumbnailStream(thumbQuery);
                     var storagePath = SmmComponents.GlobalMetadataStore.GetStorageFile(sourceId, GetPropertyKey(size));
 
                     if (storagePath != null && content != null)
@@ -103,7 +104,18 @@ namespace Ellemex.MediaLibrary
                                 FileMode.CreateNew,
                                 FileAccess.Write))
                             {
-                                content.CopyTo(fileStream);
+                                try
+                                {
+                                    content.CopyTo(fileStream);
+                                }
+                                catch
+                                {
+                                    // A partly written thumbnail is removed, so a later call does
+                                    // not take it for a finished one.
+                                    fileStream.Dispose();
+                                    System.IO.File.Delete(filePath);
+                                    throw;
+                                }
                             }
                         }
 
@@ -124,6 +136,13 @@ namespace Ellemex.MediaLibrary
                     else
                     {
                         MHStackTrace.Instance.Trace(e);
+                    }
+                }
+                finally
+                {
+                    if (content != null)
+                    {
+                        content.Dispose();
                     }
                 }
             }
@@ -332,7 +351,7 @@ using (Profiler.CreateSample("CreateThumbnail"))
 
                 catch (TimeoutException e)
                 {
-                    System.Diagnostics.Trace.TraceWarning("TimeoutException, probably since license blocked the thread: ", e.ToString());
+                    System.Diagnostics.Trace.TraceWarning("TimeoutException, probably since license blocked the thread: {0}", e.ToString());
                 }
             }
 
@@ -434,19 +453,20 @@ using (Profiler.CreateSample("CreateThumbnail"))
                 {
                     if (rotation != 0)
                     {
-                        Stream rotatedThumbnailStream = ThumbnailImageManager.CreateThumbnail(thumbnailStream, rotation);
-                        rotatedThumbnailStream.Position = 0;
-                        var length = rotatedThumbnailStream.Length;
-                        var thumbnailByteArray = new byte[length];
-                        rotatedThumbnailStream.Read(thumbnailByteArray, 0, (int)length);
-                        return thumbnailByteArray;
+                        using (Stream rotatedThumbnailStream = ThumbnailImageManager.CreateThumbnail(thumbnailStream, rotation))
+                        {
+                            rotatedThumbnailStream.Position = 0;
+                            var length = rotatedThumbnailStream.Length;
+                            // Read to the end: one Read may give fewer bytes than asked for.
+                            var thumbnailByteArray = new BinaryReader(rotatedThumbnailStream).ReadBytes((int)length);
+                            return thumbnailByteArray;
+                        }
                     }
                     else
                     {
                         thumbnailStream.Position = 0;
                         var length = thumbnailStream.Length;
-                        var thumbnailByteArray = new byte[length];
-                        thumbnailStream.Read(thumbnailByteArray, 0, (int)length);
+                        var thumbnailByteArray = new BinaryReader(thumbnailStream).ReadBytes((int)length);
                         return thumbnailByteArray;
                     }
                 }
