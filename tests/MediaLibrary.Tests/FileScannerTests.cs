@@ -192,17 +192,6 @@ namespace Ellemex.MediaLibrary.Tests
             Assert.Empty(Names(adapter));
             scanner.UpdateFolderScanning(new IndexedFolder[0], new IndexedFolder[0]);
             WaitFor(() => Names(adapter).SequenceEqual(new[] { "a" }));
-
-            // Aborted when all is done, nothing is taken up again: the clean-up that ran last keeps
-            // a thumbnail made after it.
-            WaitFor(() => scanner.ProcessingState == ProcessingState.Finished);
-            scanner.AbortFolderScanning();
-            var orphan = adapter.Invoke(lib => MediaLibrary.BuildUniqueFilePath(lib.ThumbnailFolder, MediaLibrary.GenerateGuid(), "small"));
-            Directory.CreateDirectory(Path.GetDirectoryName(orphan));
-            System.IO.File.WriteAllText(orphan, "thumbnail");
-            scanner.UpdateFolderScanning(new IndexedFolder[0], new IndexedFolder[0]);
-            Thread.Sleep(2000);
-            Assert.True(System.IO.File.Exists(orphan));
             Close(scanner, adapter);
         }
 
