@@ -683,7 +683,7 @@ namespace Ellemex.MediaLibrary
         {
             get
             {
-                var videoFileExtensionsSupportingInternalThumbnail = new[]
+                var pictureFileExtensionsSupportingInternalThumbnail = new[]
                     {
                         ".BMP", ".GIF", ".JPG", ".JPEG", ".PNG", ".TIF", ".TIFF"
                     };
@@ -698,7 +698,7 @@ namespace Ellemex.MediaLibrary
 
                 if ((mediaKind == MediaKind.Pictures)
                     && (FileSize < 20000)
-                    && videoFileExtensionsSupportingInternalThumbnail.Any(item => item == fileExtension))
+                    && pictureFileExtensionsSupportingInternalThumbnail.Any(item => item == fileExtension))
                 {
                     return false;
                 }
