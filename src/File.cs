@@ -613,7 +613,7 @@ namespace Ellemex.MediaLibrary
                     throw new ArgumentNullException("value", "Folder entity must be stored to database first.");
                 }
 
-                if ((object)folder == (object)value)
+                if (folder == value)
                 {
                     return;
                 }

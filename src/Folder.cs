@@ -126,7 +126,7 @@ namespace Ellemex.MediaLibrary
                 }
 
                 // Assigning the same instance again changes nothing and raises no notification.
-                if ((object)drive == (object)value)
+                if (drive == value)
                 {
                     return;
                 }
