@@ -25,7 +25,7 @@ namespace Ellemex.MediaLibrary
             }
 
             Dispatcher currentDispatcher = Dispatcher.CurrentDispatcher;
-            (base.MediaLibrary.Dispatcher).TryInvoke(DispatcherPriority.SystemIdle, new Action(delegate()
+            base.MediaLibrary.Dispatcher.TryInvoke(DispatcherPriority.SystemIdle, new Action(delegate()
             {
                 // Query results are copied into extractionList on the dispatcher thread so the
                 // slow extraction below runs off it.
@@ -88,7 +88,7 @@ namespace Ellemex.MediaLibrary
 
         private void SaveThumbnailState(IEnumerable<ExtractionTask> batch)
         {
-            (base.MediaLibrary.Dispatcher).TryInvoke(DispatcherPriority.SystemIdle, new Action(delegate()
+            base.MediaLibrary.Dispatcher.TryInvoke(DispatcherPriority.SystemIdle, new Action(delegate()
             {
                 foreach (ExtractionTask task in batch)
                 {
