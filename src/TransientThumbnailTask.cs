@@ -188,7 +188,7 @@ namespace Ellemex.MediaLibrary
              // Not Shared, ignore not shared, however, still tagged as Shared files
             if (File.MediaKind == MediaKind.Audio &&
                 thumbnailStatus == ThumbnailState.NoCover &&
-                (File.FileAttributes & 4096) == 0 &&
+                (File.FileAttributes & (int)System.IO.FileAttributes.Offline) == 0 &&
                 (File.FileAttributes & FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS) == 0)
             {
                 IList<IPropertyKey> metadataProperty = new List<IPropertyKey>();
