@@ -29,8 +29,8 @@ namespace Ellemex.MediaLibrary
             {
                 // Query results are copied into extractionList on the dispatcher thread so the
                 // slow extraction below runs off it.
-                IQueryable<ExtractionTask> extractionTask = this.CompiledScanThumbnailQuery(base.MediaLibrary.Entities);
-                foreach (var task in extractionTask)
+                IQueryable<ExtractionTask> extractionTasks = this.CompiledScanThumbnailQuery(base.MediaLibrary.Entities);
+                foreach (var task in extractionTasks)
                 {
                     extractionList.Add(task);
                     task.Uri = task.File.Uri;
