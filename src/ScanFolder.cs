@@ -524,7 +524,7 @@ namespace Ellemex.MediaLibrary
 
         public override string ToString()
         {
-            return string.Format(CultureInfo.InvariantCulture, "ScanFolder({0})", new object[] { this.folderName });
+            return string.Format(CultureInfo.InvariantCulture, "ScanFolder({0})", this.folderName);
         }
     }
 }

@@ -381,10 +381,7 @@ namespace Ellemex.MediaLibrary
                     // tick.
                     return false;
                 }
-                Trace.TraceError(string.Format(CultureInfo.InvariantCulture, "IsReadyForProcessing() caught {0}", new object[]
-                {
-                    error
-                }));
+                Trace.TraceError(string.Format(CultureInfo.InvariantCulture, "IsReadyForProcessing() caught {0}", error));
                 throw;
             }
             return true;
