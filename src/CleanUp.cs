@@ -43,17 +43,17 @@ namespace Ellemex.MediaLibrary
             // The guid set is filled on the dispatcher thread, so the lookup and the deletions run
             // there at system-idle priority.
             HashSet<string> guidLookUp = new HashSet<string>();
-            (base.MediaLibrary.Dispatcher).TryInvoke(DispatcherPriority.SystemIdle, new Action(delegate()
+            base.MediaLibrary.Dispatcher.TryInvoke(DispatcherPriority.SystemIdle, new Action(delegate()
             {
                 IQueryable<string> guids = CleanUp.CompiledCleanUpQuery(base.MediaLibrary.Entities);
                 foreach (string guid in guids)
                 {
                     guidLookUp.Add(guid);
                 }
-                bool removedOrphanedThumbnails = this.RemoveOrphanedFiles(base.MediaLibrary.ThumbnailFolder, guidLookUp);
+                this.RemoveOrphanedFiles(base.MediaLibrary.ThumbnailFolder, guidLookUp);
                 // Histories are still scanned when thumbnail removal stopped early; each call
                 // checks the stop request itself.
-                bool removedOrphanedHistories = this.RemoveOrphanedFiles(base.MediaLibrary.HistoryRootFolder, guidLookUp);
+                this.RemoveOrphanedFiles(base.MediaLibrary.HistoryRootFolder, guidLookUp);
             }));
         }
 

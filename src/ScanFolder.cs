@@ -370,8 +370,6 @@ namespace Ellemex.MediaLibrary
         {
             using (var sample = Profiler.CreateSample("ScanFolder.AddFile"))
             {
-                Action attempt = null;
-
                 // Metadata is read on the calling thread before dispatching, keeping slow file
                 // access off the UI thread.
                 MetadataProvider metadataProvider = MetadataProvider.Create(new Uri(fileInfo.FullName));
@@ -406,7 +404,7 @@ namespace Ellemex.MediaLibrary
 
                 using (var sampleDispatcher = Profiler.CreateSample("ScanFolder.AddFile.Dispatcher"))
                 {
-                    if (!this.MediaLibrary.Dispatcher.TryInvoke(DispatcherPriority.SystemIdle, attempt = () =>
+                    if (!this.MediaLibrary.Dispatcher.TryInvoke(DispatcherPriority.SystemIdle, (Action)(() =>
                     {
                         using (var sampleContents = Profiler.CreateSample("ScanFolder.AddFile.Dispatcher.Delegate"))
                         {
@@ -453,7 +451,7 @@ namespace Ellemex.MediaLibrary
                                 this.isDirty = true;
                             }
                         }
-                    }))
+                    })))
                     {
                         this.StopScanningRequested = true;
                     }
