@@ -36,14 +36,14 @@ namespace Ellemex.MediaLibrary
 
             // Watching the parent with Filter set to this folder's name reports deletion or
             // renaming of the watched folder itself, which the inner watcher cannot see.
-            var parent = new DirectoryInfo(path);
+            var directory = new DirectoryInfo(path);
             // A drive root has no parent, so watchMyself stays null and Stop must check for that.
-            if (parent.Parent != null)
+            if (directory.Parent != null)
             {
-                watchMyself = new FileSystemWatcher(parent.Parent.FullName)
+                watchMyself = new FileSystemWatcher(directory.Parent.FullName)
                 {
                     NotifyFilter = NotifyFilters.DirectoryName,
-                    Filter = parent.Name
+                    Filter = directory.Name
                 };
                 watchMyself.Deleted += eventHandlerChange;
                 watchMyself.Renamed += eventHandlerRename;

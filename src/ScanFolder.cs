@@ -148,23 +148,23 @@ namespace Ellemex.MediaLibrary
             bool dirty = false;
 
             // remove all files which could not be found
-            foreach (File keyValuePair in removeBatch)
+            foreach (File file in removeBatch)
             {
                 if (this.StopScanningRequested)
                 {
                     break;
                 }
 
-                if (keyValuePair.EntityState != EntityState.Detached)
+                if (file.EntityState != EntityState.Detached)
                 {
-                    this.MediaLibrary.Entities.DeleteObject(keyValuePair);
+                    this.MediaLibrary.Entities.DeleteObject(file);
                 }
                 else
                 {
                     Trace.TraceError("cannot delete detached entity");
                 }
 
-                keyValuePair.IsDeleted = true;
+                file.IsDeleted = true;
                 dirty = true;
             }
 

@@ -289,11 +289,11 @@ namespace Ellemex.MediaLibrary
                     return true;
                 }
             
-                var parent = new DirectoryInfo(path);
+                var directory = new DirectoryInfo(path);
                 //
                 // if it is the root then there is no additional attribute to check
                 //
-                if (parent.FullName == parent.Root.FullName)
+                if (directory.FullName == directory.Root.FullName)
                 {
                     return false;
                 }
