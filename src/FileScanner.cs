@@ -651,10 +651,10 @@ namespace Ellemex.MediaLibrary
                 // lies on a connected drive.
                 var newScanningTask = new DeleteEntries(this, mediaLibrary);
 
-                var byDriveX = from file in e.Delete
+                var deletionsByDrive = from file in e.Delete
                               group file by MediaLibrary.GetDriveNamePart(file);
 
-                foreach ( var group in byDriveX )
+                foreach ( var group in deletionsByDrive )
                 {
                     var drive = mediaLibrary.FindConnectedDrive(group.Key);
 
@@ -672,10 +672,10 @@ namespace Ellemex.MediaLibrary
 
             if ( e.Rename.Any() )
             {
-                var byDriveX = from file in e.Rename
+                var renamesByDrive = from file in e.Rename
                               group file by MediaLibrary.GetDriveNamePart(file.OldName);
 
-                foreach ( var group in byDriveX )
+                foreach ( var group in renamesByDrive )
                 {
                     var drive = mediaLibrary.FindConnectedDrive(group.Key);
 
