@@ -279,10 +279,10 @@ namespace Ellemex.MediaLibrary
                     // FolderConfiguration.
                     MethodInfo whereMethod = typeof(Queryable).GetMethods(BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly).Single( m => ( m.Name ==  "Where" && m.IsGenericMethodDefinition == true && m.IsStatic == true && m.GetGenericArguments().Length == 1 && m.GetParameters().Length == 2 && m.ReturnType == typeof(IQueryable<>).MakeGenericType(m.GetGenericArguments()[0]) && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new Type[] { typeof(IQueryable<>).MakeGenericType(m.GetGenericArguments()[0]), typeof(Expression<>).MakeGenericType(typeof(Func<,>).MakeGenericType(m.GetGenericArguments()[0], typeof(bool)))} ))).MakeGenericMethod(typeof(FolderConfiguration));
 
-                    // Despite the variable name this is string equality, so the folder
+                    // This is string equality, so the folder
                     // configuration must match the folder name exactly, unlike the folder query,
                     // which matches by prefix.
-                    MethodInfo startsWithMethod = typeof(string).GetMethod("op_Equality", new Type[] { typeof(string), typeof(string) });
+                    MethodInfo equalOperatorMethod = typeof(string).GetMethod("op_Equality", new Type[] { typeof(string), typeof(string) });
 
                     Expression[] expressions = new Expression[2];
                     expressions[0] = Expression.Property(entities, typeof(Entities).GetMethod("get_FolderConfiguration"));
@@ -290,7 +290,7 @@ namespace Ellemex.MediaLibrary
                     ParameterExpression folderConfiguration = Expression.Parameter(typeof(FolderConfiguration), "folderConfiguration");
                     expressions[1] = Expression.Quote(Expression.Lambda<Func<FolderConfiguration, bool>>(Expression.AndAlso(
                         Expression.Equal(Expression.Property(folderConfiguration, typeof(FolderConfiguration).GetMethod("get_FKDrive")), Expression.Property(drive, typeof(Drive).GetMethod("get_PKDrive"))), 
-                        Expression.Equal(Expression.Property(folderConfiguration, typeof(FolderConfiguration).GetMethod("get_FolderName")), folderName, false, startsWithMethod)), folderConfiguration));
+                        Expression.Equal(Expression.Property(folderConfiguration, typeof(FolderConfiguration).GetMethod("get_FolderName")), folderName, false, equalOperatorMethod)), folderConfiguration));
 
                     var query = Expression.Call(null, whereMethod, expressions);
 
