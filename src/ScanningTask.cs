@@ -392,28 +392,25 @@ namespace Ellemex.MediaLibrary
                     ParameterExpression file = Expression.Parameter(typeof(File), "file");
                     expressions[1] = Expression.Quote(Expression.Lambda<Func<File, IEnumerable<Folder>>>(Expression.Property(entities, typeof(Entities).GetMethod("get_Folder")), file));
 
-                    ParameterExpression file1 = Expression.Parameter(typeof(File), "file");
+                    ParameterExpression pairedFile = Expression.Parameter(typeof(File), "file");
                     ParameterExpression folder = Expression.Parameter(typeof(Folder), "folder");
                     ConstructorInfo fileFolderCtor = typeof(FileFolder).GetConstructor(new Type[] { typeof(File), typeof(Folder) });
                     // Passing the getters as members lets the provider map constructor arguments
                     // to the file and folder properties, which the Where and the final Select read
                     // back through get_file and get_folder.
-                    NewExpression newFileFolderExpression = Expression.New(fileFolderCtor, new Expression[] { file1, folder }, typeof(FileFolder).GetMethod("get_file"), typeof(FileFolder).GetMethod("get_folder"));
-                    expressions[2] = Expression.Quote(Expression.Lambda<Func<File, Folder, FileFolder>>(newFileFolderExpression, file1, folder));
+                    NewExpression newFileFolderExpression = Expression.New(fileFolderCtor, new Expression[] { pairedFile, folder }, typeof(FileFolder).GetMethod("get_file"), typeof(FileFolder).GetMethod("get_folder"));
+                    expressions[2] = Expression.Quote(Expression.Lambda<Func<File, Folder, FileFolder>>(newFileFolderExpression, pairedFile, folder));
 
                     MethodInfo equalOperatorMethod = typeof(string).GetMethod("op_Equality", new Type[] { typeof(string), typeof(string) });
                     
-                    Expression[] expressions1 = new Expression[2];
-                    expressions1[0] = Expression.Call(null, selectManyMethod, expressions);
-                    // The parameter carries the compiler's transparent-identifier name so the tree
-                    // has the same shape as the query-syntax join in the comment above; the name
-                    // is only a label and the lambda binds it by reference, not by name.
-                    ParameterExpression fileFolder = Expression.Parameter(typeof(FileFolder), "<>h__" + "TransparentIdentifier0");
+                    Expression[] whereArguments = new Expression[2];
+                    whereArguments[0] = Expression.Call(null, selectManyMethod, expressions);
+                    ParameterExpression fileFolder = Expression.Parameter(typeof(FileFolder), "fileFolder");
                     // The five tests are nested left to right as ((((name && extension) && folder
                     // name) && drive) && folder key); every FileQueryParameter field is read
                     // inside the query, so the parameter object itself must not be null even when
                     // its fields are.
-                    expressions1[1] = Expression.Quote(Expression.Lambda<Func<FileFolder, bool>>(
+                    whereArguments[1] = Expression.Quote(Expression.Lambda<Func<FileFolder, bool>>(
                         Expression.AndAlso(
                             Expression.AndAlso(
                                 Expression.AndAlso(
@@ -424,15 +421,15 @@ namespace Ellemex.MediaLibrary
                                 Expression.Equal(Expression.Property(Expression.Property(fileFolder, typeof(FileFolder).GetMethod("get_folder")), typeof(Folder).GetMethod("get_FKDrive")), Expression.Property(Expression.Field(parameter, typeof(FileQueryParameter).GetField("Drive")), typeof(Drive).GetMethod("get_PKDrive")))),
                             Expression.Equal(Expression.Property(Expression.Property(fileFolder, typeof(FileFolder).GetMethod("get_file")), typeof(File).GetMethod("get_FKFolder")), Expression.Property(Expression.Property(fileFolder, typeof(FileFolder).GetMethod("get_folder")), typeof(Folder).GetMethod("get_PKFolder")))), fileFolder));
                     
-                    Expression[] expressions2 = new Expression[2];
-                    expressions2[0] = Expression.Call(null, whereMethod, expressions1);
+                    Expression[] selectArguments = new Expression[2];
+                    selectArguments[0] = Expression.Call(null, whereMethod, whereArguments);
                     // Projects each pair back to its file, so the compiled query yields File
                     // entities and never FileFolder objects.
-                    expressions2[1] = Expression.Quote((Expression<Func<FileFolder, File>>)(h__TransparentIdentifier0 => h__TransparentIdentifier0.file));
+                    selectArguments[1] = Expression.Quote((Expression<Func<FileFolder, File>>)(fileAndFolder => fileAndFolder.file));
 
                     // Compiled once and cached in a static field; the check is not locked, so
                     // concurrent first calls may each compile, and the last assignment wins.
-                    compiledFileQuery = CompiledQuery.Compile<Entities, FileQueryParameter, IQueryable< File>>(Expression.Lambda<Func<Entities, FileQueryParameter, IQueryable< File>>>(Expression.Call(null, selectMethod, expressions2), entities, parameter));
+                    compiledFileQuery = CompiledQuery.Compile<Entities, FileQueryParameter, IQueryable< File>>(Expression.Lambda<Func<Entities, FileQueryParameter, IQueryable< File>>>(Expression.Call(null, selectMethod, selectArguments), entities, parameter));
                 }
 
                 return compiledFileQuery;
