@@ -1,0 +1,13 @@
+using System;
+
+namespace Ellemex.MediaLibrary
+{
+    public class TagModifiedEventArgs : EventArgs
+    {
+        public Tag Tag { get; set; }
+
+        public TagModifiedEventArgs()
+        {
+        }
+    }
+}
