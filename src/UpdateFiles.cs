@@ -21,27 +21,27 @@ namespace Ellemex.MediaLibrary
 
         protected override void InternalExecute()
         {
-            (base.MediaLibrary.Dispatcher).TryInvoke(DispatcherPriority.SystemIdle, new Action(delegate()
+            this.MediaLibrary.Dispatcher.TryInvoke(DispatcherPriority.SystemIdle, new Action(delegate()
             {
                 // All updates run in one dispatcher call and are committed by a single Save
                 // afterwards.
-                foreach (FileParameter task in files)
+                foreach (FileParameter fileParameter in files)
                 {
-                    if (base.StopScanningRequested)
+                    if (this.StopScanningRequested)
                     {
                         break;
                     }
 
                     // Paths outside every watched folder are ignored, even when they were queued.
-                    if (!this.Scanner.IsWithinWatchedFolder(task.FilePath))
+                    if (!this.Scanner.IsWithinWatchedFolder(fileParameter.FilePath))
                     {
                         continue;
                     }
 
-                    this.UpdateFile(task.Drive, task.FilePath);
+                    this.UpdateFile(fileParameter.Drive, fileParameter.FilePath);
                 }
 
-                base.MediaLibrary.Save();
+                this.MediaLibrary.Save();
                 this.ReportChanges();
             }));
         }
@@ -60,7 +60,7 @@ namespace Ellemex.MediaLibrary
             string fileExtension = fileInfo.Extension;
             // Looks the entity up by drive, folder part, name part and extension, the same parts
             // AddFile stores.
-            File fileEntity = CompiledFileQuery(base.MediaLibrary.Entities, new FileQueryParameter {Drive = drive, FileName = fileName, FileExtension = fileExtension, FolderName = folderName}).FirstOrDefault<File>();
+            File fileEntity = CompiledFileQuery(this.MediaLibrary.Entities, new FileQueryParameter {Drive = drive, FileName = fileName, FileExtension = fileExtension, FolderName = folderName}).FirstOrDefault();
             // add new File to db
             if (fileEntity == null)
             {
@@ -105,19 +105,19 @@ namespace Ellemex.MediaLibrary
             string fileNamePart = MediaLibrary.GetFileNamePart(fileInfo.Name);
             string folderNamePart = MediaLibrary.GetFolderNamePart(folderPath);
 
-            MetadataProvider creator = MetadataProvider.Create(new Uri(fileInfo.FullName));
+            MetadataProvider metadataProvider = MetadataProvider.Create(new Uri(fileInfo.FullName));
             // Files below the size limit for their media kind are not catalogued at all.
-            if (this.IsTooSmall(fileInfo.Length, creator.MediaKind))
+            if (this.IsTooSmall(fileInfo.Length, metadataProvider.MediaKind))
             {
                 return;
             }
-            Folder folder = base.MediaLibrary.ForceFolder(drive, folderNamePart);
-            File file = File.CreateFile(0L, folder.PKFolder, MediaLibrary.GetFileNamePart(filePath), MediaLibrary.GetExtensionPart(filePath), creator.FileSize, fileInfo.LastWriteTimeUtc, creator.ItemCreationTime, creator.MediaKind.ToString(), folderPath.GetLocalizedFolderName(), MediaLibrary.GenerateGuid(), DateTime.Now);
+            Folder folder = this.MediaLibrary.ForceFolder(drive, folderNamePart);
+            File file = File.CreateFile(0, folder.PKFolder, MediaLibrary.GetFileNamePart(filePath), MediaLibrary.GetExtensionPart(filePath), metadataProvider.FileSize, fileInfo.LastWriteTimeUtc, metadataProvider.ItemCreationTime, metadataProvider.MediaKind.ToString(), folderPath.GetLocalizedFolderName(), MediaLibrary.GenerateGuid(), DateTime.Now);
             file.Folder = folder;
             file.Title = fileNamePart;
             // Only kinds needing an explicit thumbnail are queued for background extraction.
             file.ThumbnailState = (file.NeedsExplicitThumbnail ? ThumbnailState.ExtractAsynchronously : ThumbnailState.NotNeeded);
-            file.UpdateMetadataFrom(creator);
+            file.UpdateMetadataFrom(metadataProvider);
             // Added to the context only; UpdateFiles saves it after the whole loop.
             this.MediaLibrary.Entities.AddToFile(file);
         }
@@ -132,10 +132,7 @@ namespace Ellemex.MediaLibrary
 
         public override string ToString()
         {
-            return string.Format(CultureInfo.InvariantCulture, "UpdateFiles({0})", new object[]
-            {
-                this.files.Count
-            });
+            return string.Format(CultureInfo.InvariantCulture, "UpdateFiles({0})", this.files.Count);
         }
     }
 }
