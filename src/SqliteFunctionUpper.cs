@@ -47,10 +47,10 @@ namespace Ellemex.MediaLibrary
         public override object Invoke(object[] args)
         {
             // True when the column's collation treats "a" and "A" as equal, as NOCASE does.
-            bool isIndexFromZero = GetCollationSequence().Compare("a", "A") == 0;
+            bool ignoreCase = GetCollationSequence().Compare("a", "A") == 0;
             // Casting true gives 1, CurrentCultureIgnoreCase; false gives 0, CurrentCulture. This
             // relies on those enum values.
-            StringComparison comparison = (StringComparison)Convert.ToInt32(isIndexFromZero);
+            StringComparison comparison = (StringComparison)Convert.ToInt32(ignoreCase);
             switch (args.Length)
             {
                 case 2:
