@@ -77,9 +77,7 @@ namespace Ellemex.MediaLibrary
                 var deletedFileEntries = new HashSet<File>(stateEntries.Where(stateEntry => stateEntry.State == EntityState.Deleted).Select(stateEntry => stateEntry.Entity).OfType<File>());
                 var modifiedFolderEntries = new HashSet<Folder>(stateEntries.Where(stateEntry => stateEntry.State == EntityState.Modified).Select(stateEntry => stateEntry.Entity).OfType<Folder>());
                 var modifiedDriveEntries = new HashSet<Drive>(stateEntries.Where(stateEntry => stateEntry.State == EntityState.Modified).Select(stateEntry => stateEntry.Entity).OfType<Drive>());
-                // Despite the variable name, only PlaylistFile entries in the Deleted state are
-                // collected here; ReportChanges receives them as deleted playlist files.
-                var modifiedPlaylistFileEntries = new HashSet<PlaylistFile>(stateEntries.Where(stateEntry => stateEntry.State == EntityState.Deleted).Select(stateEntry => stateEntry.Entity).OfType<PlaylistFile>());
+                var deletedPlaylistFileEntries = new HashSet<PlaylistFile>(stateEntries.Where(stateEntry => stateEntry.State == EntityState.Deleted).Select(stateEntry => stateEntry.Entity).OfType<PlaylistFile>());
 
                 // Database updates can fail because of automated scanning for new medias.
                 // Until we get a multiple-versions solution for this problem, we use this workaround.
@@ -224,7 +222,7 @@ namespace Ellemex.MediaLibrary
                             switch (entityState)
                             {
                                 case EntityState.Deleted:
-                                    modifiedPlaylistFileEntries.Add(playlistFile);
+                                    deletedPlaylistFileEntries.Add(playlistFile);
                                     break;
                             }
                         }
@@ -244,9 +242,9 @@ namespace Ellemex.MediaLibrary
                                 file.FileName,
                                 file.Extension);
                         }
-                        catch (NullReferenceException exc2)
+                        catch (NullReferenceException loggingException)
                         {
-                            Trace.TraceInformation("Exception logging failed: {0}", exc2.Message);
+                            Trace.TraceInformation("Exception logging failed: {0}", loggingException.Message);
                         }
                     }
                     catch (System.Data.SQLite.SQLiteException exc)
@@ -293,7 +291,7 @@ namespace Ellemex.MediaLibrary
                 // Report the detected changes.
                 ReportChanges(addedFileEntries, modifiedFileEntries, deletedFileEntries, MediaLibrary.LastUpdate);
                 ReportChanges(modifiedFolderEntries, modifiedDriveEntries);
-                ReportChanges(modifiedPlaylistFileEntries);
+                ReportChanges(deletedPlaylistFileEntries);
             }
             finally
             {
