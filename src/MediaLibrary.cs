@@ -938,10 +938,10 @@ namespace Ellemex.MediaLibrary
                     this.Entities.AddToFile(file);
                 }
             }
-            catch (Exception exAtm)
+            catch (Exception exception)
             {
                 // We just check the error type and ignore it.
-                if (!exAtm.IsIORelatedException())
+                if (!exception.IsIORelatedException())
                 {
                     throw;
                 }
@@ -1403,8 +1403,8 @@ namespace Ellemex.MediaLibrary
         [SuppressMessage("Microsoft.Security", "CA2100:Review SQL queries for security vulnerabilities", Justification = "Query is a static resource.")]
         private void UpgradeDatabase()
         {
-            SQLiteConnection value = (SQLiteConnection)((EntityConnection)this.Entities.Connection).StoreConnection;
-            var dataStoreSchemeVersion = MediaLibrary.GetCurrentDataStoreSchemeVersion(value);
+            SQLiteConnection storeConnection = (SQLiteConnection)((EntityConnection)this.Entities.Connection).StoreConnection;
+            var dataStoreSchemeVersion = MediaLibrary.GetCurrentDataStoreSchemeVersion(storeConnection);
             // Only versions newer than the store, applied in ascending order. Each script runs as
             // one command, followed by its custom action.
             var requiredVersionEnumerator = databaseVersions.Where(v => dataStoreSchemeVersion < v.Version).OrderBy(v => v.Version);
@@ -1413,12 +1413,12 @@ namespace Ellemex.MediaLibrary
             {
                 if (version.SetupScriptUri != null)
                 {
-                    if (value.State != System.Data.ConnectionState.Open)
+                    if (storeConnection.State != System.Data.ConnectionState.Open)
                     {
-                        value.Open();
+                        storeConnection.Open();
                     }
 
-                    using (SQLiteCommand command = new SQLiteCommand(value))
+                    using (SQLiteCommand command = new SQLiteCommand(storeConnection))
                     {
                         command.CommandText = GetSqlScriptFromResources(version.SetupScriptUri);
                         command.ExecuteNonQuery();
@@ -1433,7 +1433,7 @@ namespace Ellemex.MediaLibrary
 
             // After upgrading, the store's major version must equal the required one; otherwise
             // the database is rejected.
-            if (RequiredDataStoreSchemeVersion.Major != GetCurrentDataStoreSchemeVersion(value).Major)
+            if (RequiredDataStoreSchemeVersion.Major != GetCurrentDataStoreSchemeVersion(storeConnection).Major)
             {
                 throw new InvalidDatabaseException("Invalid data base: " + this.dataStoreFilePath);
             }
@@ -1518,8 +1518,7 @@ namespace Ellemex.MediaLibrary
             return this.Dispatcher.BeginInvoke(new Func<Drive>(
                 () =>
                 {
-                    var result = this.UpdateDeviceState(e);
-                    return result;
+                    return this.UpdateDeviceState(e);
                 }));
         }
 
