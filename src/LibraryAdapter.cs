@@ -255,9 +255,9 @@ namespace Ellemex.MediaLibrary
         {
             // Copied to an array because Close removes entries from the dictionary during the
             // loop.
-            foreach (LibraryAdapter value in activeAdapters.Values.ToArray())
+            foreach (LibraryAdapter adapter in activeAdapters.Values.ToArray())
             {
-                value.Close();
+                adapter.Close();
             }
         }
 
