@@ -91,9 +91,9 @@ namespace Ellemex.MediaLibrary
                         }
                     }
                 }
-                catch (Exception sc)
+                catch (Exception ex)
                 {
-                    MHStackTrace.Instance.Trace(sc);
+                    MHStackTrace.Instance.Trace(ex);
                 }
                 finally
                 {
