@@ -3,7 +3,9 @@ using System.ComponentModel.Composition.Hosting;
 using System.IO;
 using System.Threading;
 using Ellemex.Framework.GlobalMetadataStore;
+using Ellemex.Framework.MediaLibrary;
 using Ellemex.Framework.SmmAppConfig;
+using Ellemex.Framework.SmmBasics;
 using Ellemex.Framework.SmmContracts;
 using Ellemex.Library.Diagnostics;
 
